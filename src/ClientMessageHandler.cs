@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using ScheduleOne.DevUtilities;
 using ScheduleOne.GameTime;
 using ScheduleOne.PlayerScripts;
-using ScheduleOne.Storage;
 using ScheduleOne.UI;
 using System;
 using UnityEngine;
@@ -73,15 +72,15 @@ namespace ScheduleDedicatedServerClientMod
             public string data;
         }
 
-        public static void BroadcastClientMessage(string command, string data)
+        public static void BroadcastClientMessage(string command, string data, Channel channel = Channel.Reliable)
         {
             Player.PlayerList.ForEach(ply =>
             {
-                SendClientMessage(ply.Connection, command, data);
+                SendClientMessage(ply.Connection, command, data, channel);
             });
         }
 
-        public static void SendClientMessage(NetworkConnection conn, string command, string data = "")
+        public static void SendClientMessage(NetworkConnection conn, string command, string data = "", Channel channel = Channel.Reliable)
         {
             var obj = new HMessage
             {
@@ -92,7 +91,7 @@ namespace ScheduleDedicatedServerClientMod
             PooledWriter pooledWriter = WriterPool.Retrieve();
             pooledWriter.WriteString(msg);
             DailySummary instance = NetworkSingleton<DailySummary>.Instance;
-            instance.SendTargetRpc(HMessageID, pooledWriter, Channel.Reliable, DataOrderType.Default, conn, false, true);
+            instance.SendTargetRpc(HMessageID, pooledWriter, channel, DataOrderType.Default, conn, false, true);
             pooledWriter.Store();
         }
 
@@ -108,14 +107,14 @@ namespace ScheduleDedicatedServerClientMod
             HChat.OnHMessageAsHost(conn, command, data);
         }
 
-        public static void SendMessage(string command, string data = "")
+        public static void SendMessage(string command, string data = "", Channel channel = Channel.Reliable)
         {
             var obj = new HMessage { command = command, data = data };
             var msg = JsonConvert.SerializeObject(obj);
             DailySummary instance = NetworkSingleton<DailySummary>.Instance;
             PooledWriter pooledWriter = WriterPool.Retrieve();
             pooledWriter.WriteString(msg);
-            instance.SendServerRpc(HMessageID, pooledWriter, Channel.Reliable, DataOrderType.Default);
+            instance.SendServerRpc(HMessageID, pooledWriter, channel, DataOrderType.Default);
             pooledWriter.Store();
         }
     }

@@ -1,5 +1,4 @@
 using FishNet;
-using FishNet.Component.Scenes;
 using FishNet.Managing;
 using FishNet.Transporting;
 using FishNet.Transporting.Multipass;
@@ -10,9 +9,7 @@ using ScheduleOne.DevUtilities;
 using ScheduleOne.Networking;
 using ScheduleOne.PlayerScripts;
 using ScheduleOne.UI;
-using ScheduleOne.UI.Handover;
 using ScheduleOne.UI.Management;
-using ScheduleOne.UI.Phone.ATM;
 using System;
 using System.Collections;
 using System.Collections.Generic;

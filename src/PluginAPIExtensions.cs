@@ -42,8 +42,8 @@ namespace ScheduleDedicatedServerClientMod
             if (int.TryParse(value, out int intVal))
                 return intVal;
 
-            // Float
-            if (float.TryParse(value, out float floatVal))
+            // Float; a comma list is a vector or a colour, which float parsing would read as 123
+            if (!value.Contains(",") && float.TryParse(value, out float floatVal))
                 return floatVal;
 
             // Vector3 (format: "x,y,z")

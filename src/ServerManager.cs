@@ -20,8 +20,6 @@ using ScheduleOne.PlayerScripts;
 using System.Collections.Generic;
 using ScheduleOne.DevUtilities;
 using ScheduleOne.UI.Management;
-using ScheduleOne.UI.Phone;
-using ScheduleOne.ObjectScripts;
 using System.Collections;
 using System.Runtime.ExceptionServices;
 
@@ -383,6 +381,22 @@ namespace ScheduleDedicatedServerClientMod
         {
             if (ServerManager.IS_CONSOLE_ALLOWED && ServerManager.ForceTugboatConnect) __instance.Blocker.SetActive(false);
             else __instance.Blocker.SetActive(!InstanceFinder.IsServer);
+        }
+    }
+
+    /// <summary>
+    /// The Escape that closes the chat, the server menu or the console must not also pause the
+    /// game. The pause is skipped while chat or the menu is open, and for 0.2 s after any of the
+    /// three closed.
+    /// </summary>
+    public class PreventPauseOnChatExit
+    {
+        public static bool Prefix()
+        {
+            if (HChat.IsOpen || DalviraServerMenu.IsShown) return false;
+            DateTime now = DateTime.Now;
+            if (HChat.lastClose.AddSeconds(0.2f) > now || DalviraServerMenu.lastClose.AddSeconds(0.2f) > now || ForceConsoleEnabledPatch.lastConsoleClose.AddSeconds(0.2f) > now) return false;
+            return true;
         }
     }
 

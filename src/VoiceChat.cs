@@ -222,7 +222,7 @@ namespace ScheduleDedicatedServerClientMod
                         isCompressed = jsonObject["compressed"].ToObject<bool>();
 
                     // Get the player object
-                    Player player = Player.GetPlayer(steamid);
+                    Player player = Player.PlayerList.GetPlayer(steamid);
                     if (player == null)
                         return;
 
@@ -354,7 +354,7 @@ namespace ScheduleDedicatedServerClientMod
             if (!pendingPackets.ContainsKey(steamid) || pendingPackets[steamid].Count == 0)
                 return;
 
-            Player player = Player.GetPlayer(steamid);
+            Player player = Player.PlayerList.GetPlayer(steamid);
             if (player == null)
                 return;
 
