@@ -504,6 +504,10 @@ namespace ScheduleDedicatedServerClientMod
             // patching continues with the next type.
             foreach (Type type in AccessTools.GetTypesFromAssembly(Assembly.GetExecutingAssembly()))
             {
+                // Only annotated classes are patch classes here. Harmony takes a method named
+                // Prefix or Postfix in any other class for a patch with no target and fails it;
+                // those classes are patched by hand in ServerManager.Init.
+                if (!type.IsDefined(typeof(HarmonyPatch), false)) continue;
                 try
                 {
                     harmony.CreateClassProcessor(type).Patch();

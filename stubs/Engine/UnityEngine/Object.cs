@@ -33,6 +33,7 @@ namespace UnityEngine
         {
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
             GameObject copy = GameObject.Clone(source, parent);
+            copy.name = source.name + "(Clone)";
             if (original is GameObject) return copy as T;
             return copy.GetComponent(original.GetType()) as T;
         }
@@ -83,12 +84,14 @@ namespace UnityEngine
         internal Scene scene;
 
         public GameObject() : this("New Game Object") { }
-        public GameObject(string name)
+        /// <summary>A RectTransform among the types takes the Transform's place, as in Unity.</summary>
+        public GameObject(string name, params Type[] components)
         {
             this.name = name;
-            AddComponentInternal(typeof(Transform));
+            AddComponentInternal(components.Contains(typeof(RectTransform)) ? typeof(RectTransform) : typeof(Transform));
             scene = SceneManager.GetActiveScene();
             scene.data.roots.Add(this);
+            foreach (Type t in components.Where(t => t != typeof(RectTransform))) AddComponent(t);
         }
         internal static GameObject CreateIn(Scene scene, string name, Transform parent)
         {
