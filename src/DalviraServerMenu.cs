@@ -83,6 +83,8 @@ namespace ScheduleDedicatedServerClientMod
         {
             Instance = this;
             kb = this.gameObject.AddComponent<HKeybindManager>();
+            // Escape cancels a rebind, so it can't be bound.
+            kb.SetBannedKeycodes(new KeyCode[] { KeyCode.Escape });
             SceneManager.activeSceneChanged += SceneManager_activeSceneChanged;
             AddMenuButton();
             CreateMenu();

@@ -15,6 +15,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
         [Fact]
         public void AddRefreshRemoveClear()
         {
+            using var main = OnMainThread();
             ServerHistory.AddToHistory("a.example:1");
             ServerHistory.AddToHistory("b.example:2");
             DateTime first = ServerHistory.GetHistory()[0].lastPlayed;
@@ -33,6 +34,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
         [Fact]
         public void UnreadableJsonGivesEmptyHistory()
         {
+            using var main = OnMainThread();
             PlayerPrefs.SetString("SDS_ServerHistory", "{not json");
             Assert.Empty(ServerHistory.GetHistory());
         }
@@ -102,6 +104,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
         [Fact]
         public void TeleportUsesThousandths()
         {
+            using var main = OnMainThread();
             var player = new GameObject("Player").AddComponent<Player>();
             Player.Local = player;
             ServerManager.OnHMessage("teleport", "1500,-2000,250");
@@ -115,6 +118,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
         [Fact]
         public void ConsoleAccessSetsFlagAndBlocker()
         {
+            using var main = OnMainThread();
             var go = new GameObject("Settings");
             go.SetActive(false);
             var window = go.AddComponent<GameSettingsWindow>();
@@ -131,6 +135,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
         [Fact]
         public void AuthTicketIsLowercaseHexOfTheTicket()
         {
+            using var main = OnMainThread();
             string hex = ServerManager.GetSteamAuthTicket();
             Assert.Matches("^([0-9a-f]{2})+$", hex);
             byte[] ticket = Convert.FromHexString(hex);

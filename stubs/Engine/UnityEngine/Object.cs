@@ -14,7 +14,7 @@ namespace UnityEngine
         string _name = "";
         internal bool destroyed;
 
-        public string name { get => _name; set => _name = value ?? ""; }
+        public virtual string name { get => _name; set => _name = value ?? ""; }
 
         public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
         public static bool operator ==(Object a, Object b)
@@ -63,6 +63,8 @@ namespace UnityEngine
             root.MoveToScene(SceneManager.DontDestroyScene);
         }
 
+        public static T[] FindObjectsOfType<T>() where T : Object =>
+            SceneManager.AllObjects().Where(go => go.activeInHierarchy).SelectMany(go => go.components.OfType<T>()).ToArray();
         public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object
         {
@@ -81,7 +83,7 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         bool _activeSelf = true;
-        internal Scene scene;
+        public Scene scene { get; internal set; }
 
         public GameObject() : this("New Game Object") { }
         /// <summary>A RectTransform among the types takes the Transform's place, as in Unity.</summary>
@@ -135,7 +137,6 @@ namespace UnityEngine
         {
             Component c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
-            c.name = name;
             components.Add(c);
             return c;
         }
@@ -236,6 +237,7 @@ namespace UnityEngine
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
+        public override string name { get => gameObject.name; set => gameObject.name = value; }
         public Transform transform => gameObject.transform;
         public string tag => gameObject.tag;
 
