@@ -7,7 +7,13 @@ using FishNet.Managing.Client;
 using FishNet.Managing.Server;
 using FishNet.Managing.Transporting;
 using FishNet.Transporting.Multipass;
+using FishNet;
+using FishNet.Transporting.Tugboat;
 using ScheduleOne.Audio;
+using ScheduleOne.GameTime;
+using ScheduleOne.PlayerScripts;
+using ScheduleOne.UI.Settings;
+using ScheduleOne.Vehicles;
 using ScheduleOne.Networking;
 using ScheduleOne.Persistence;
 using ScheduleOne.UI;
@@ -71,6 +77,7 @@ namespace Game
                 System.Threading.Thread.Sleep(1);
             }
             multipass.Initialize(networkManager, 0);
+            GameNetwork.Install(networkManager);
             SceneManager.LoadScene("Menu");
         }
 
@@ -104,13 +111,71 @@ namespace Game
                 pageObject.SetActive(false);
                 MenuButton("Back", pageObject.transform).onClick.AddListener(() => { pageObject.SetActive(false); home.SetActive(true); });
                 MenuButton(page, panel.transform).onClick.AddListener(() => { home.SetActive(false); pageObject.SetActive(true); });
+                MenuButton("Start", pageObject.transform).onClick.AddListener(() => Host(HostPort));
             }
             MenuButton("Quit", panel.transform).onClick.AddListener(() => Application.Quit());
+        }
+
+        /// <summary>The port a hosting game takes remote players on.</summary>
+        public static ushort HostPort = 38465;
+
+        /// <summary>
+        /// Hosts a game as the game's Continue does: the server starts on every transport (the
+        /// host's own client over FishySteamworks, remote players over Tugboat), the Main scene loads,
+        /// and the game counts as loaded once the local player has its data.
+        /// </summary>
+        public static void Host(ushort port)
+        {
+            NetworkManager networkManager = InstanceFinder.NetworkManager;
+            var multipass = (Multipass)networkManager.TransportManager.Transport;
+            multipass.GetTransport<Tugboat>().SetPort(port);
+            LoadManager lm = LoadManager.Instance;
+            lm.IsLoading = true;
+            LoadingScreen.Instance.Open();
+            networkManager.ServerManager.StartConnection();
+            Application.Print("[Game] Hosting, remote players join on port " + multipass.GetTransport<Tugboat>().Port);
+            multipass.SetClientTransport<FishySteamworks.FishySteamworks>();
+            networkManager.ClientManager.StartConnection();
+            lm.StartCoroutine(FinishHostLoad(lm));
+        }
+
+        static System.Collections.IEnumerator FinishHostLoad(LoadManager lm)
+        {
+            yield return new WaitUntil(() => Player.Local != null && Player.Local.playerDataRetrieveReturned);
+            lm.onLoadComplete.Invoke();
+            lm.IsLoading = false;
+            lm.IsGameLoaded = true;
+            LoadingScreen.Instance.Close();
+            Application.Print("[Game] Game loaded as host");
         }
 
         /// <summary>The game world, as much of it as the mod touches.</summary>
         static void BuildMain()
         {
+            var world = new GameObject("World");
+            world.AddComponent<DailySummary>();
+            world.AddComponent<FishNet.Object.NetworkObject>();
+            world.AddComponent<TimeManager>();
+            new GameObject("Main Camera", typeof(Camera)).transform.position = new Vector3(0, 1.7f, -3);
+            new GameObject("Vehicle").AddComponent<LandVehicle>();
+
+            GameObject ui = UI("UI", null, typeof(Canvas));
+            GameObject console = UI("Console", ui.transform, typeof(Canvas));
+            GameObject container = UI("Container", console.transform);
+            GameObject input = UI("ConsoleInput", container.transform, typeof(InputField));
+            container.SetActive(false);
+            console.GetComponent<Canvas>().enabled = false;
+            console.SetActive(false);
+            ConsoleUI consoleUI = console.AddComponent<ConsoleUI>();
+            consoleUI.canvas = console.GetComponent<Canvas>();
+            consoleUI.Container = container.GetComponent<RectTransform>();
+            consoleUI.InputField = input.GetComponent<InputField>();
+            console.SetActive(true);
+
+            GameObject settings = UI("GameSettingsWindow", ui.transform);
+            GameObject blocker = UI("Blocker", settings.transform);
+            UI("Text", blocker.transform, typeof(Text)).GetComponent<Text>().text = "Only the host can change these settings.";
+            settings.AddComponent<GameSettingsWindow>().Blocker = blocker;
         }
     }
 }

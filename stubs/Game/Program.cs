@@ -15,12 +15,15 @@ namespace Game
 {
     public static class Program
     {
-        const string Help = "commands: press|hold|release <key>, click <name>, type <name> <text>, submit <name>, pick <name> <index>, set <name> <value>, wait <seconds>, show [filter], quit";
+        const string Help = "commands: press|hold|release <key>, click <name>, type <name> <text>, submit <name>, pick <name> <index>, set <name> <value>, wait <seconds>, show [filter], host [port], quit";
 
         public static void Main(string[] args)
         {
             for (int i = 0; i < args.Length - 1; i++)
+            {
                 if (args[i] == "--mic") Microphone.WavPath = args[i + 1];
+                if (args[i] == "--port") GameBoot.HostPort = ushort.Parse(args[i + 1]);
+            }
             GameBoot.Start(args.Contains("--hmodding"));
             Console.WriteLine("[Game] Ready. " + Help);
 
@@ -60,6 +63,7 @@ namespace Game
                 case "press": Input.Press(Key(arg)); break;
                 case "hold": Input.Hold(Key(arg)); break;
                 case "release": Input.Release(Key(arg)); break;
+                case "host": GameBoot.Host(arg.Length > 0 ? ushort.Parse(arg) : GameBoot.HostPort); break;
                 case "wait": waitUntil = Time.realtimeSinceStartup + float.Parse(arg, CultureInfo.InvariantCulture); break;
                 case "show": Screen.Show(line.Length > 5 ? line.Substring(5) : ""); break;
                 case "click":
@@ -130,6 +134,10 @@ namespace Game
             if (go.GetComponent<Dropdown>() is Dropdown d) parts.Add("[dropdown " + (d.options.Count > 0 ? "\"" + d.options[d.value].text + "\"" : "empty") + (d.interactable ? "" : ", locked") + "]");
             if (go.GetComponent<Slider>() is Slider s) parts.Add("[slider " + s.value.ToString(CultureInfo.InvariantCulture) + "]");
             if (go.GetComponent<AudioSource>() is AudioSource a) parts.Add($"[audio heard {a.SamplesHeard}, volume {a.volume:0.##}, spatial {a.spatialBlend:0.##}]");
+            if (go.GetComponent<ScheduleOne.Vehicles.LandVehicle>() is ScheduleOne.Vehicles.LandVehicle v) parts.Add($"[vehicle throttle {v.Throttle}, steer {v.SteerAngle}]");
+            if (go.GetComponent<ScheduleOne.PlayerScripts.Player>() is ScheduleOne.PlayerScripts.Player p) parts.Add($"[player {p.PlayerName} at {p.transform.position}]");
+            if (go.GetComponent<ScheduleOne.UI.ConsoleUI>() is ScheduleOne.UI.ConsoleUI c) parts.Add(c.canvas.enabled ? "[console open]" : "[console closed]");
+            if (go.name == "Blocker") parts.Add("[settings blocker]");
             string text = go.GetComponent<Text>()?.text ?? go.GetComponent<TextMeshProUGUI>()?.text;
             if (!string.IsNullOrEmpty(text)) parts.Add("\"" + text.Replace("\n", " / ") + "\"");
             return parts.Count == 0 ? null : string.Join(" ", parts);

@@ -10,6 +10,7 @@ using FishNet.Managing;
 using FishNet.Managing.Client;
 using FishNet.Managing.Server;
 using FishNet.Managing.Transporting;
+using FishNet.Object;
 using FishNet.Object.Delegating;
 using FishNet.Serializing;
 using FishNet.Transporting;
@@ -40,6 +41,66 @@ namespace FishNet.Managing
         public bool IsServer => ServerManager != null && ServerManager.Started;
         public bool IsClient => ClientManager != null && ClientManager.Started;
         public bool IsHost => IsServer && IsClient;
+
+        /// <summary>The game's own messages by kind, as the game's code registers them (RPCs are handled here).</summary>
+        public readonly Dictionary<byte, Action<Reader>> ClientHandlers = new Dictionary<byte, Action<Reader>>();
+        public readonly Dictionary<byte, Action<NetworkConnection, Reader>> ServerHandlers = new Dictionary<byte, Action<NetworkConnection, Reader>>();
+        public event Action<NetworkConnection> OnRemoteConnected;
+        public event Action<NetworkConnection> OnRemoteDisconnected;
+        public event Action<LocalConnectionState> OnClientState;
+
+        internal void ClientStateChanged(LocalConnectionState state)
+        {
+            ClientManager.Started = state == LocalConnectionState.Started;
+            OnClientState?.Invoke(state);
+        }
+
+        internal void ClientReceived(byte[] frame)
+        {
+            var reader = new PooledReader(frame);
+            byte kind = reader.ReadByte();
+            if (kind == NetworkMessages.TargetRpc)
+            {
+                string type = reader.ReadString();
+                uint hash = reader.ReadUInt32();
+                byte[] payload = reader.ReadBytesAndSize();
+                NetworkMessages.Behaviour(type)?.InvokeTargetRpc(hash, payload);
+            }
+            else if (ClientHandlers.TryGetValue(kind, out Action<Reader> handler)) handler(reader);
+        }
+
+        internal void ServerReceived(NetworkConnection conn, byte[] frame)
+        {
+            if (!IsServer) return;
+            var reader = new PooledReader(frame);
+            byte kind = reader.ReadByte();
+            if (kind == NetworkMessages.ServerRpc)
+            {
+                string type = reader.ReadString();
+                uint hash = reader.ReadUInt32();
+                byte[] payload = reader.ReadBytesAndSize();
+                NetworkMessages.Behaviour(type)?.InvokeServerRpc(hash, payload, conn);
+            }
+            else if (ServerHandlers.TryGetValue(kind, out Action<NetworkConnection, Reader> handler)) handler(conn, reader);
+        }
+
+        internal void RemoteConnected(NetworkConnection conn)
+        {
+            if (!IsServer) return;
+            ServerManager.Clients[conn.ClientId] = conn;
+            OnRemoteConnected?.Invoke(conn);
+        }
+
+        internal void RemoteDisconnected(NetworkConnection conn)
+        {
+            conn.IsActive = false;
+            if (ServerManager.Clients.Remove(conn.ClientId)) OnRemoteDisconnected?.Invoke(conn);
+        }
+
+        /// <summary>Sends one of the game's messages to a client.</summary>
+        public void SendToClient(NetworkConnection conn, Writer message) => TransportManager.Transport.SendToClient(conn, message.GetBuffer());
+        /// <summary>Sends one of the game's messages to the server.</summary>
+        public void SendToServer(Writer message) => TransportManager.Transport.SendToServer(message.GetBuffer());
     }
 }
 
@@ -84,8 +145,15 @@ namespace FishNet.Managing.Server
         public bool Started { get; internal set; }
         Transport Transport => GetComponent<NetworkManager>().TransportManager.Transport;
 
-        public bool StartConnection() => Transport.StartConnection(true);
-        public bool StopConnection(bool sendDisconnectMessage) => Transport.StopConnection(true);
+        public bool StartConnection() => Started = Transport.StartConnection(true) || Started;
+        public bool StopConnection(bool sendDisconnectMessage)
+        {
+            if (!Started) return false;
+            Transport.StopConnection(true);
+            Started = false;
+            foreach (NetworkConnection conn in Clients.Values.ToList()) GetComponent<NetworkManager>().RemoteDisconnected(conn);
+            return true;
+        }
     }
 }
 
@@ -93,6 +161,8 @@ namespace FishNet.Connection
 {
     public class NetworkConnection
     {
+        static int nextId;
+        internal static int NextId() => System.Threading.Interlocked.Increment(ref nextId);
         public int ClientId { get; }
         public bool IsLocalClient { get; internal set; }
         public bool IsActive { get; internal set; } = true;
@@ -135,7 +205,7 @@ namespace FishNet.Object
         {
             if (target == null) return;
             Transport t = InstanceFinder.TransportManager?.Transport;
-            t?.SendToClient(target, NetworkMessages.Rpc(NetworkMessages.TargetRpc, hash, methodWriter.GetBuffer()));
+            t?.SendToClient(target, NetworkMessages.Rpc(NetworkMessages.TargetRpc, GetType().FullName, hash, methodWriter.GetBuffer()));
         }
 
         /// <summary>Sends a server RPC from this client to the server.</summary>
@@ -143,7 +213,7 @@ namespace FishNet.Object
         {
             Transport t = InstanceFinder.TransportManager?.Transport;
             if (t == null || !InstanceFinder.IsClient) throw new InvalidOperationException("Cannot send a ServerRpc: the client is not active.");
-            t.SendToServer(NetworkMessages.Rpc(NetworkMessages.ServerRpc, hash, methodWriter.GetBuffer()));
+            t.SendToServer(NetworkMessages.Rpc(NetworkMessages.ServerRpc, GetType().FullName, hash, methodWriter.GetBuffer()));
         }
 
         internal bool InvokeTargetRpc(uint hash, byte[] data)
@@ -161,18 +231,22 @@ namespace FishNet.Object
         }
     }
 
-    /// <summary>The stand-in's own message format on the wire: a kind byte, then its fields.</summary>
+    /// <summary>The stand-in's own message format on the wire: a kind byte, then its fields. An RPC names the behaviour's type.</summary>
     public static class NetworkMessages
     {
         public const byte TargetRpc = 1, ServerRpc = 2;
-        public static byte[] Rpc(byte kind, uint hash, byte[] payload)
+        public static byte[] Rpc(byte kind, string type, uint hash, byte[] payload)
         {
             var w = new PooledWriter();
             w.WriteByte(kind);
+            w.WriteString(type);
             w.WriteUInt32(hash);
             w.WriteBytesAndSize(payload);
             return w.GetBuffer();
         }
+
+        internal static NetworkBehaviour Behaviour(string type) =>
+            UnityEngine.Object.FindObjectsOfType<NetworkBehaviour>().FirstOrDefault(b => b.GetType().FullName == type);
     }
 }
 

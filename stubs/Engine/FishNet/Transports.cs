@@ -39,6 +39,7 @@ namespace FishNet.Transporting
         protected void RaiseClientState(LocalConnectionState state)
         {
             ClientState = state;
+            NetworkManager?.ClientStateChanged(state);
             OnClientConnectionState?.Invoke(new ClientConnectionStateArgs(state, Index));
         }
 

@@ -28,11 +28,8 @@ namespace ScheduleOne.PlayerScripts
             if (IsLocalPlayer) Local = this;
         }
 
-        public override void OnStopClient()
-        {
-            PlayerList.Remove(this);
-            if (Local == this) Local = null;
-        }
+        /// <summary>Local keeps the despawned player, which then compares equal to null.</summary>
+        public override void OnStopClient() => PlayerList.Remove(this);
 
         /// <summary>Asks the server to save this player; the answer sets playerSaveRequestReturned.</summary>
         public void RequestSavePlayer()

@@ -55,6 +55,12 @@ namespace ScheduleOne.UI
 
         public void Deselected() => SetIsOpen(false);
 
+        /// <summary>Escape closes the open console.</summary>
+        void Update()
+        {
+            if (canvas.enabled && Input.GetKeyDown(KeyCode.Escape)) SetIsOpen(false);
+        }
+
         /// <summary>The typed line is submitted when the console's field is submitted.</summary>
         void Awake() => InputField?.onSubmit.AddListener(text => { if (canvas.enabled) { ScheduleOne.Console.SubmitCommand(text); InputField.SetTextWithoutNotify(""); } });
     }
@@ -150,6 +156,14 @@ namespace ScheduleOne.Vehicles
         public bool Occupied { get; private set; } = true;
 
         public void ExitVehicle() { Occupied = false; Application.Print("[Game] Exited vehicle"); }
+        /// <summary>The driver's input each frame: throttle and steering, and F to get out.</summary>
+        void Update()
+        {
+            if (!Occupied) return;
+            ApplyThrottle();
+            UpdateSteerAngle();
+            if (Input.GetKeyDown(KeyCode.F)) ExitVehicle();
+        }
         public void ApplyThrottle() => Throttle = Input.GetKey(KeyCode.W) ? 1f : Input.GetKey(KeyCode.S) ? -1f : 0f;
         public void UpdateSteerAngle() => SteerAngle = Input.GetKey(KeyCode.A) ? -30f : Input.GetKey(KeyCode.D) ? 30f : 0f;
     }
@@ -166,6 +180,24 @@ namespace ScheduleOne
         }
 
         public static Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
+
+        /// <summary>Two of the game's own commands: settime HHMM, setday N.</summary>
+        sealed class SetTime : ConsoleCommand
+        {
+            public override string CommandWord => "settime";
+            public override void Execute(List<string> args) { GameTime.TimeManager.Instance.CurrentTime = int.Parse(args[0]); Log("Time set to " + args[0]); }
+        }
+        sealed class SetDay : ConsoleCommand
+        {
+            public override string CommandWord => "setday";
+            public override void Execute(List<string> args) { GameTime.TimeManager.Instance.ElapsedDays = int.Parse(args[0]); Log("Day set to " + args[0]); }
+        }
+
+        protected override void Awake()
+        {
+            base.Awake();
+            foreach (ConsoleCommand c in new ConsoleCommand[] { new SetTime(), new SetDay() }) commands[c.CommandWord] = c;
+        }
 
         public static void Log(object message, UnityEngine.Object context = null) => Debug.Log(message);
         public static void LogWarning(object message, UnityEngine.Object context = null) => Debug.LogWarning(message);

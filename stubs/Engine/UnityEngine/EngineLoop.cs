@@ -61,6 +61,9 @@ namespace UnityEngine
 
         internal static void Register(Behaviour b) => behaviours.Add(b);
 
+        /// <summary>Runs the action on the main thread, when the loop next pumps.</summary>
+        public static void Post(Action action) => context.Post(_ => action(), null);
+
         /// <summary>Runs queued continuations only (no frame); used while the main thread waits.</summary>
         public static void Pump()
         {
@@ -128,7 +131,10 @@ namespace UnityEngine
                 if (!routines.Contains(r)) continue;
                 if (!r.owner || !r.owner.gameObject.activeInHierarchy) { r.handle.Stop(); continue; }
                 if ((r.waiting is WaitForEndOfFrame) != endOfFrame) continue;
-                if (Ready(r)) Step(r, true);
+                bool ready;
+                try { ready = Ready(r); }
+                catch (Exception ex) { Debug.LogException(ex); r.handle.Stop(); continue; }
+                if (ready) Step(r, true);
             }
         }
 
