@@ -1202,10 +1202,10 @@ namespace ScheduleDedicatedServerClientMod
                 Debug.Log("Already connecting to a server.");
                 return;
             }
-            // Routing rule: input with no dot that is not "localhost" and is longer than 8
-            // characters is treated as a Steam lobby ID, for example "109775240000000000".
-            // Anything else goes to the direct IP path below.
-            if (!ip.Contains(".") && ip.ToLower() != "localhost" && ip.Length > 8)
+            // Routing rule: input with no dot whose host (before any ":port") is not "localhost"
+            // and is longer than 8 characters is treated as a Steam lobby ID, for example
+            // "109775240000000000". Anything else goes to the direct IP path below.
+            if (!ip.Contains(".") && ip.Split(':')[0].ToLower() != "localhost" && ip.Length > 8)
             {
                 ShowConnectInfo($"Connecting to {displayName}...");
                 LoadManager lm = Singleton<LoadManager>.Instance;
@@ -1224,7 +1224,7 @@ namespace ScheduleDedicatedServerClientMod
                 SteamMatchmaking.JoinLobby(new CSteamID(steam));
                 return;
             }
-            if (string.IsNullOrWhiteSpace(ip) || (!ip.Contains(".") && ip.ToLower() != "localhost")) return;
+            if (string.IsNullOrWhiteSpace(ip) || (!ip.Contains(".") && ip.Split(':')[0].ToLower() != "localhost")) return;
             if (ip.Contains(":"))
             {
                 string[] parts = ip.Split(':');
