@@ -100,11 +100,13 @@ namespace ScheduleDedicatedServerClientMod
             HChat.OnHMessage(command, data, null);
             ServerManager.OnHMessage(command, data);
             DalviraServerMenu.OnHMessage(command, data);
+            VoiceChat.OnHMessage(command, data);
         }
 
         public static void OnHMessageAsHost(NetworkConnection conn, string command, string data)
         {
             HChat.OnHMessageAsHost(conn, command, data);
+            HostVoiceChat.OnHMessageAsHost(conn, command, data);
         }
 
         public static void SendMessage(string command, string data = "", Channel channel = Channel.Reliable)

@@ -30,6 +30,7 @@ namespace ScheduleDedicatedServerClientMod
         public class ClientVoicePacket
         {
             public int packetId { get; set; }
+            [JsonProperty("msg")]
             public string data { get; set; }
             public bool isDisposal { get; set; }
             public bool compressed { get; set; }

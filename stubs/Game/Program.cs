@@ -133,6 +133,7 @@ namespace Game
             if (go.GetComponent<InputField>() is InputField f) parts.Add("[field \"" + f.text + "\"]");
             if (go.GetComponent<Dropdown>() is Dropdown d) parts.Add("[dropdown " + (d.options.Count > 0 ? "\"" + d.options[d.value].text + "\"" : "empty") + (d.interactable ? "" : ", locked") + "]");
             if (go.GetComponent<Slider>() is Slider s) parts.Add("[slider " + s.value.ToString(CultureInfo.InvariantCulture) + "]");
+            if (go.GetComponent<Image>() != null) parts.Add("[image]");
             if (go.GetComponent<AudioSource>() is AudioSource a) parts.Add($"[audio heard {a.SamplesHeard}, volume {a.volume:0.##}, spatial {a.spatialBlend:0.##}]");
             if (go.GetComponent<ScheduleOne.Vehicles.LandVehicle>() is ScheduleOne.Vehicles.LandVehicle v) parts.Add($"[vehicle throttle {v.Throttle}, steer {v.SteerAngle}]");
             if (go.GetComponent<ScheduleOne.PlayerScripts.Player>() is ScheduleOne.PlayerScripts.Player p) parts.Add($"[player {p.PlayerName} at {p.transform.position}]");

@@ -53,9 +53,8 @@ namespace UnityEngine
         public float minDistance { get; set; } = 1f;
         public AudioRolloffMode rolloffMode { get; set; }
         public int timeSamples { get; set; }
-        public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
+        public void Play() { }
+        public void Stop() { }
         /// <summary>Non-silent samples written into this source's clips so far.</summary>
         public long SamplesHeard => earlierClips + (_clip != null ? _clip.nonSilentWritten : 0);
     }
@@ -65,10 +64,11 @@ namespace UnityEngine
         /// <summary>The WAV file that the stand-in microphone plays; no device without it.</summary>
         public static string WavPath;
 
-        sealed class Recording { public AudioClip clip; public float start; public int written; public bool loop; }
+        sealed class Recording { public AudioClip clip; public float start; public int written; }
         static Recording recording;
         static float[] wav;
         static int wavRate;
+        static string wavLoaded;
 
         static string DeviceName => "Stand-in microphone (" + Path.GetFileName(WavPath) + ")";
 
@@ -84,7 +84,7 @@ namespace UnityEngine
         {
             if (deviceName != DeviceName || devices.Length == 0) return null;
             LoadWav();
-            recording = new Recording { clip = AudioClip.Create("Microphone", Math.Max(1, lengthSec * frequency), 1, frequency, false), start = EngineLoop.RealTime, loop = loop };
+            recording = new Recording { clip = AudioClip.Create("Microphone", Math.Max(1, lengthSec * frequency), 1, frequency, false), start = EngineLoop.RealTime };
             return recording.clip;
         }
 
@@ -118,8 +118,9 @@ namespace UnityEngine
         /// <summary>Reads a PCM 16-bit WAV file (first channel).</summary>
         static void LoadWav()
         {
-            if (wav != null) return;
+            if (wavLoaded == WavPath) return;
             byte[] bytes = File.ReadAllBytes(WavPath);
+            wavLoaded = WavPath;
             int channels = BitConverter.ToInt16(bytes, 22);
             wavRate = BitConverter.ToInt32(bytes, 24);
             int pos = 12;
