@@ -67,6 +67,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
             {
                 GameObject.Find("MainMenu")?.transform.Find("Continue/ServerlistToggle(Clone)").GetComponent<Toggle>().isOn = false;
                 DalviraServerMenu.registerOnline = false;
+                (Singleton<Lobby>.Instance.LobbyID, Singleton<Lobby>.Instance.Players) = (0, new Steamworks.CSteamID[4]);
                 DalviraServerMenu.SERVER_URL = serverUrl;
                 Task.Run(() => web.DisposeAsync().AsTask()).Wait();
             }

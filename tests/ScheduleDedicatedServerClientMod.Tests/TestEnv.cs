@@ -69,6 +69,9 @@ namespace ScheduleDedicatedServerClientMod.Tests
             Assert.True(EngineLoop.RunUntil(() => DalviraServerMenu.Instance != null && DalviraServerMenu.kb != null));
             SceneManager.LoadScene("Menu");
             Assert.True(EngineLoop.RunUntil(() => GameObject.Find("DalviraButton") != null));
+            // What an earlier test left running (a disconnect's clean-up, a load) ends first.
+            EngineLoop.RunUntil(() => !ScheduleOne.UI.LoadingScreen.Instance.IsOpen && !ScheduleOne.Persistence.LoadManager.Instance.IsLoading, 15);
+            if (ScheduleOne.UI.PauseMenu.Instance.IsPaused) ScheduleOne.UI.PauseMenu.Instance.Resume();
             if (DalviraServerMenu.IsShown) DalviraServerMenu.Instance.ToggleMenu(0);
             DalviraServerMenu.kb.CancelRegistering();
             Frames(20);

@@ -30,6 +30,8 @@ namespace ScheduleOne.PlayerScripts
 
         /// <summary>Local keeps the despawned player, which then compares equal to null.</summary>
         public override void OnStopClient() => PlayerList.Remove(this);
+        /// <summary>A player destroyed with its scene is despawned with it.</summary>
+        void OnDestroy() => PlayerList.Remove(this);
 
         /// <summary>Asks the server to save this player; the answer sets playerSaveRequestReturned.</summary>
         public void RequestSavePlayer()
