@@ -78,7 +78,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
             Named("IPField").GetComponent<InputField>().text = address;
             Page("DirectConnect").transform.Find("Connect").GetComponent<Button>().Click();
             Assert.Equal("Connecting to " + address + "...", ConnectText);
-            Assert.True(EngineLoop.RunUntil(() => LoadManager.Instance.IsGameLoaded, 20));
+            Assert.True(EngineLoop.RunUntil(() => LoadManager.Instance.IsGameLoaded && SceneManager.GetActiveScene().name == "Main", 20));
         }
 
         void Kick(string reason)

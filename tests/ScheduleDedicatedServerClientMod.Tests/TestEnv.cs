@@ -71,7 +71,10 @@ namespace ScheduleDedicatedServerClientMod.Tests
             Assert.True(EngineLoop.RunUntil(() => GameObject.Find("DalviraButton") != null));
             // What an earlier test left running (a disconnect's clean-up, a load) ends first.
             EngineLoop.RunUntil(() => !ScheduleOne.UI.LoadingScreen.Instance.IsOpen && !ScheduleOne.Persistence.LoadManager.Instance.IsLoading, 15);
+            EngineLoop.RunFor(0.3f);
+            ScheduleOne.Persistence.LoadManager.Instance.IsGameLoaded = false;
             if (ScheduleOne.UI.PauseMenu.Instance.IsPaused) ScheduleOne.UI.PauseMenu.Instance.Resume();
+            DalviraServerMenu.HideUI(Named("ServerConnectInfo").GetComponent<CanvasGroup>(), true);
             if (DalviraServerMenu.IsShown) DalviraServerMenu.Instance.ToggleMenu(0);
             DalviraServerMenu.kb.CancelRegistering();
             Frames(20);

@@ -271,6 +271,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
             using var main = OnMainThread();
             string list = DalviraServerMenu.SERVER_URL = Serve("[]");
             Lobby lobby = Singleton<Lobby>.Instance;
+            lobby.Players = new Steamworks.CSteamID[4]; // the game's own four slots, whatever an earlier test registered
             ulong lobbyId = lobby.LobbyID;
             var clock = new GameObject("TimeManager").AddComponent<TimeManager>();
             (clock.ElapsedDays, clock.CurrentTime) = (12, 1330);
