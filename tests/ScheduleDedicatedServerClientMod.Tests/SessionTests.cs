@@ -225,6 +225,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
             using (OnMainThread())
             {
                 EngineLoop.RunUntil(() => !ServerManager.ForceTugboatConnect, 10);
+                EngineLoop.RunFor(0.6f); // a join's 500 ms wait ends
                 Named("ServerConnectInfo").GetComponentInChildren<Button>().Click();
                 Singleton<Lobby>.Instance.LobbyID = 0;
                 ServerHistory.ClearHistory();

@@ -73,6 +73,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
             EngineLoop.RunUntil(() => !ScheduleOne.UI.LoadingScreen.Instance.IsOpen && !ScheduleOne.Persistence.LoadManager.Instance.IsLoading, 15);
             EngineLoop.RunFor(0.3f);
             ScheduleOne.Persistence.LoadManager.Instance.IsGameLoaded = false;
+            ServerHistory.ClearHistory();
             if (ScheduleOne.UI.PauseMenu.Instance.IsPaused) ScheduleOne.UI.PauseMenu.Instance.Resume();
             DalviraServerMenu.HideUI(Named("ServerConnectInfo").GetComponent<CanvasGroup>(), true);
             if (DalviraServerMenu.IsShown) DalviraServerMenu.Instance.ToggleMenu(0);
