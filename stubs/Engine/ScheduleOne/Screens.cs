@@ -156,10 +156,11 @@ namespace ScheduleOne.Vehicles
         public bool Occupied { get; private set; } = true;
 
         public void ExitVehicle() { Occupied = false; Application.Print("[Game] Exited vehicle"); }
-        /// <summary>The driver's input each frame: throttle and steering, and F to get out.</summary>
+        /// <summary>The driver's input each frame: the throttle applied this frame, steering, and F to get out.</summary>
         void Update()
         {
             if (!Occupied) return;
+            Throttle = 0f;
             ApplyThrottle();
             UpdateSteerAngle();
             if (Input.GetKeyDown(KeyCode.F)) ExitVehicle();
