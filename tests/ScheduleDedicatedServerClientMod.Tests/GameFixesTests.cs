@@ -36,7 +36,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
         static bool Deliver(NetworkBehaviour target, bool toServer, uint id, object payload)
         {
             var writer = new PooledWriter();
-            if (payload is string text) writer.WriteString(text); else writer.WriteBoolean((bool)payload);
+            if (payload is string text) writer.WriteString(text); else writer.WriteByte((bool)payload ? (byte)1 : (byte)0);
             object[] call = toServer ? new object[] { id, writer.GetBuffer(), null } : new object[] { id, writer.GetBuffer() };
             return (bool)typeof(NetworkBehaviour).GetMethod(toServer ? "InvokeServerRpc" : "InvokeTargetRpc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, call);
         }
@@ -121,7 +121,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
         {
             using var main = OnMainThread();
             var multipass = (Multipass)InstanceFinder.TransportManager.Transport;
-            Tugboat tugboat = Assert.IsType<Tugboat>(multipass.Transports.Last());
+            Tugboat tugboat = Assert.IsType<Tugboat>(multipass.GetTransport<Tugboat>());
             Assert.Same(multipass.GetComponent<Tugboat>(), tugboat);
             ServerManager.ForceTugboatConnect = true;
             try
@@ -226,13 +226,13 @@ namespace ScheduleDedicatedServerClientMod.Tests
             {
                 CSteamID lobby = SteamMatchmaking.CreateLobby(ELobbyType.k_ELobbyTypeFriendsOnly, 4);
                 Assert.Contains($"[Steam] CreateLobby k_ELobbyTypePublic max 999 -> {lobby}", Printed);
-                Assert.Equal(1, SteamMatchmaking.GetNumLobbyMembers(CSteamID.Nil));
+                Assert.Equal(1, SteamMatchmaking.GetNumLobbyMembers(new CSteamID(0)));
                 Assert.Equal(EFriendRelationship.k_EFriendRelationshipFriend, SteamFriends.GetFriendRelationship(stranger));
             }
             finally { DalviraServerMenu.registerOnline = false; }
             CSteamID own = SteamMatchmaking.CreateLobby(ELobbyType.k_ELobbyTypeFriendsOnly, 4);
             Assert.Contains($"[Steam] CreateLobby k_ELobbyTypeFriendsOnly max 4 -> {own}", Printed);
-            Assert.Equal(0, SteamMatchmaking.GetNumLobbyMembers(CSteamID.Nil));
+            Assert.Equal(0, SteamMatchmaking.GetNumLobbyMembers(new CSteamID(0)));
             Assert.Equal(EFriendRelationship.k_EFriendRelationshipNone, SteamFriends.GetFriendRelationship(stranger));
         }
     }

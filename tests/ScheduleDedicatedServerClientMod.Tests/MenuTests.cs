@@ -55,7 +55,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
             using var main = OnMainThread();
             GameObject button = GameObject.Find("DalviraButton");
             Assert.Equal("Join a dedicated server", button.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
-            Assert.Equal(1, button.transform.GetSiblingIndex());
+            Assert.Same(button.transform, button.transform.parent.GetChild(1));
 
             RegisterToggle("Continue").isOn = true;
             Assert.True(RegisterToggle("NewGame").isOn);

@@ -264,7 +264,6 @@ namespace FishNet.Serializing
         readonly BinaryWriter writer;
         public Writer() { writer = new BinaryWriter(stream, Encoding.UTF8); }
         public void WriteByte(byte v) => writer.Write(v);
-        public void WriteBoolean(bool v) => writer.Write(v);
         public void WriteInt32(int v) => writer.Write(v);
         public void WriteUInt32(uint v) => writer.Write(v);
         public void WriteSingle(float v) => writer.Write(v);

@@ -63,7 +63,6 @@ namespace FishNet.Transporting.Multipass
         private Transport _clientTransport;
 
         public Transport ClientTransport => _clientTransport;
-        public IReadOnlyList<Transport> Transports => _transports;
 
         public override void Initialize(NetworkManager networkManager, int transportIndex)
         {

@@ -80,7 +80,6 @@ namespace ScheduleOne.Networking
     {
         public ulong LobbyID;
         public Steamworks.CSteamID[] Players = new Steamworks.CSteamID[4];
-        public bool IsInLobby => LobbyID != 0;
 
         /// <summary>Makes a friends-only lobby with the game's four slots, as the game does when hosting.</summary>
         public void CreateLobby()

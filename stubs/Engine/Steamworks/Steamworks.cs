@@ -10,7 +10,6 @@ namespace Steamworks
     {
         public ulong m_SteamID;
         public CSteamID(ulong id) { m_SteamID = id; }
-        public static readonly CSteamID Nil = new CSteamID(0);
         public bool Equals(CSteamID other) => m_SteamID == other.m_SteamID;
         public override bool Equals(object obj) => obj is CSteamID o && Equals(o);
         public override int GetHashCode() => m_SteamID.GetHashCode();
@@ -84,8 +83,6 @@ namespace Steamworks
             return id;
         }
 
-        public static ELobbyType GetLobbyType(CSteamID lobby) => lobbies.TryGetValue(lobby.m_SteamID, out LobbyInfo l) ? l.type : ELobbyType.k_ELobbyTypePrivate;
-        public static int GetLobbyMemberLimit(CSteamID lobby) => lobbies.TryGetValue(lobby.m_SteamID, out LobbyInfo l) ? l.maxMembers : 0;
         public static int GetNumLobbyMembers(CSteamID steamIDLobby) => lobbies.TryGetValue(steamIDLobby.m_SteamID, out LobbyInfo l) ? l.members.Count : 0;
 
         /// <summary>Nobody can be reached through Steam here: the request is reported and goes no further.</summary>

@@ -119,11 +119,6 @@ namespace UnityEngine
             return r.handle;
         }
 
-        internal static void StopCoroutines(MonoBehaviour owner)
-        {
-            foreach (Routine r in routines.Where(x => x.owner == owner).ToList()) r.handle.Stop();
-        }
-
         static void RunRoutines(bool endOfFrame)
         {
             foreach (Routine r in routines.ToList())
@@ -193,7 +188,6 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; }
-        public float progress => isDone ? 1f : 0f;
     }
 
     public static class Time
@@ -204,7 +198,6 @@ namespace UnityEngine
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup => EngineLoop.RealTime;
-        public static int frameCount => EngineLoop.FrameCount;
         internal static void Advance()
         {
             float now = EngineLoop.RealTime;

@@ -19,7 +19,6 @@ namespace UnityEngine.Networking
     {
         internal byte[] data;
         public string text => data == null ? null : System.Text.Encoding.UTF8.GetString(data);
-        public byte[] bytes => data;
         internal virtual Stream Open() => new MemoryStream();
         internal virtual void Finish(Stream s) => data = ((MemoryStream)s).ToArray();
         public void Dispose() { }
@@ -42,7 +41,6 @@ namespace UnityEngine.Networking
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
         public string url { get; set; }
-        public string method { get; set; } = "GET";
         public CertificateHandler certificateHandler { get; set; }
         public DownloadHandler downloadHandler { get; set; } = new DownloadHandlerBuffer();
         public Result result { get; private set; } = Result.InProgress;

@@ -10,7 +10,6 @@ namespace UnityEngine.SceneManagement
     {
         internal SceneData data;
         public string name => data?.name;
-        public bool isLoaded => data != null && data.loaded;
         public GameObject[] GetRootGameObjects() => data.roots.ToArray();
         public override string ToString() => name;
     }
@@ -18,7 +17,6 @@ namespace UnityEngine.SceneManagement
     internal sealed class SceneData
     {
         public string name;
-        public bool loaded = true;
         public readonly List<GameObject> roots = new List<GameObject>();
     }
 
@@ -47,7 +45,6 @@ namespace UnityEngine.SceneManagement
         {
             Scene old = active;
             foreach (GameObject root in old.data.roots.ToList()) root.DestroyNow();
-            old.data.loaded = false;
             active = new Scene { data = new SceneData { name = sceneName } };
             if (SceneBuilders.TryGetValue(sceneName, out Action build)) build();
             activeSceneChanged?.Invoke(old, active);

@@ -120,7 +120,6 @@ namespace UnityEngine.UI
         string _text = "";
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
-        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public Graphic placeholder;
         public bool isFocused { get; set; }
         public string text
@@ -131,7 +130,6 @@ namespace UnityEngine.UI
         public void SetTextWithoutNotify(string value) => _text = value ?? "";
         public void ActivateInputField() => isFocused = true;
         public void DeactivateInputField() => isFocused = false;
-        public void Select() => EventSystems.EventSystem.current.SetSelectedGameObject(gameObject);
     }
 
     public class Dropdown : Selectable
