@@ -177,6 +177,7 @@ namespace UnityEngine
             {
                 down.Clear();
                 foreach (KeyCode k in held.Where(k => queuedRelease.Contains(k) && !queuedPress.Contains(k)).ToList()) { held.Remove(k); queuedRelease.Remove(k); }
+                queuedRelease.RemoveWhere(k => !held.Contains(k) && !queuedPress.Contains(k));
                 foreach (KeyCode k in queuedPress) { if (held.Add(k)) down.Add(k); }
                 queuedPress.Clear();
             }
