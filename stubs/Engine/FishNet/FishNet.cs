@@ -61,10 +61,8 @@ namespace FishNet.Managing
             byte kind = reader.ReadByte();
             if (kind == NetworkMessages.TargetRpc)
             {
-                string type = reader.ReadString();
-                uint hash = reader.ReadUInt32();
-                byte[] payload = reader.ReadBytesAndSize();
-                NetworkMessages.Behaviour(type)?.InvokeTargetRpc(hash, payload);
+                var (target, hash, payload) = NetworkMessages.ReadRpc(reader);
+                target?.InvokeTargetRpc(hash, payload);
             }
             else if (ClientHandlers.TryGetValue(kind, out Action<Reader> handler)) handler(reader);
         }
@@ -76,10 +74,8 @@ namespace FishNet.Managing
             byte kind = reader.ReadByte();
             if (kind == NetworkMessages.ServerRpc)
             {
-                string type = reader.ReadString();
-                uint hash = reader.ReadUInt32();
-                byte[] payload = reader.ReadBytesAndSize();
-                NetworkMessages.Behaviour(type)?.InvokeServerRpc(hash, payload, conn);
+                var (target, hash, payload) = NetworkMessages.ReadRpc(reader);
+                target?.InvokeServerRpc(hash, payload, conn);
             }
             else if (ServerHandlers.TryGetValue(kind, out Action<NetworkConnection, Reader> handler)) handler(conn, reader);
         }
@@ -93,7 +89,6 @@ namespace FishNet.Managing
 
         internal void RemoteDisconnected(NetworkConnection conn)
         {
-            conn.IsActive = false;
             if (ServerManager.Clients.Remove(conn.ClientId)) OnRemoteDisconnected?.Invoke(conn);
         }
 
@@ -165,7 +160,6 @@ namespace FishNet.Connection
         internal static int NextId() => System.Threading.Interlocked.Increment(ref nextId);
         public int ClientId { get; }
         public bool IsLocalClient { get; internal set; }
-        public bool IsActive { get; internal set; } = true;
         public NetworkConnection(int clientId) { ClientId = clientId; }
         public override string ToString() => "Id [" + ClientId + "]";
     }
@@ -179,7 +173,6 @@ namespace FishNet.Object
     {
         public int ObjectId { get; internal set; }
         public NetworkConnection Owner { get; internal set; }
-        public bool IsOwner { get; internal set; }
     }
 
     public class NetworkBehaviour : MonoBehaviour
@@ -187,12 +180,6 @@ namespace FishNet.Object
         readonly Dictionary<uint, ClientRpcDelegate> targetRpcs = new Dictionary<uint, ClientRpcDelegate>();
         readonly Dictionary<uint, ServerRpcDelegate> serverRpcs = new Dictionary<uint, ServerRpcDelegate>();
 
-        public NetworkObject NetworkObject => GetComponent<NetworkObject>();
-        public NetworkConnection Owner => NetworkObject?.Owner;
-        public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
-        public bool IsServer => InstanceFinder.IsServer;
-        public bool IsClient => InstanceFinder.IsClient;
-        public bool IsHost => InstanceFinder.IsHost;
 
         public virtual void OnStartClient() { }
         public virtual void OnStopClient() { }
@@ -245,8 +232,13 @@ namespace FishNet.Object
             return w.GetBuffer();
         }
 
-        internal static NetworkBehaviour Behaviour(string type) =>
-            UnityEngine.Object.FindObjectsOfType<NetworkBehaviour>().FirstOrDefault(b => b.GetType().FullName == type);
+        /// <summary>Reads what Rpc wrote after the kind: the behaviour of the named type here, the hash and the payload.</summary>
+        internal static (NetworkBehaviour target, uint hash, byte[] payload) ReadRpc(Reader r)
+        {
+            string type = r.ReadString();
+            NetworkBehaviour target = UnityEngine.Object.FindObjectsOfType<NetworkBehaviour>().FirstOrDefault(b => b.GetType().FullName == type);
+            return (target, r.ReadUInt32(), r.ReadBytesAndSize());
+        }
     }
 }
 
@@ -283,9 +275,7 @@ namespace FishNet.Serializing
     public class Reader
     {
         readonly BinaryReader reader;
-        readonly MemoryStream stream;
-        public Reader(byte[] data) { stream = new MemoryStream(data); reader = new BinaryReader(stream, Encoding.UTF8); }
-        public int Remaining => (int)(stream.Length - stream.Position);
+        public Reader(byte[] data) { reader = new BinaryReader(new MemoryStream(data), Encoding.UTF8); }
         public byte ReadByte() => reader.ReadByte();
         public bool ReadBoolean() => reader.ReadBoolean();
         public int ReadInt32() => reader.ReadInt32();

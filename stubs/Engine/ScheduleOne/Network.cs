@@ -134,7 +134,6 @@ namespace ScheduleOne.Networking
             go.transform.Find("mixamorig:HeadTop_End").localPosition = new Vector3(0, 1.8f, 0);
             NetworkObject obj = go.AddComponent<NetworkObject>();
             obj.ObjectId = objectId;
-            obj.IsOwner = local;
             obj.Owner = nm.IsServer && nm.ServerManager.Clients.TryGetValue(ownerId, out NetworkConnection conn) ? conn : new NetworkConnection(ownerId);
             Player player = go.AddComponent<Player>();
             player.PlayerCode = code;

@@ -196,13 +196,11 @@ namespace UnityEngine
         public static float timeScale { get; set; } = 1f;
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
-        public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup => EngineLoop.RealTime;
         internal static void Advance()
         {
             float now = EngineLoop.RealTime;
-            unscaledDeltaTime = now - lastReal;
-            deltaTime = unscaledDeltaTime * timeScale;
+            deltaTime = (now - lastReal) * timeScale;
             time += deltaTime;
             lastReal = now;
         }

@@ -116,7 +116,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public string tag { get; set; } = "Untagged";
 
         public void SetActive(bool value)
         {
@@ -197,7 +196,7 @@ namespace UnityEngine
         static GameObject CloneTree(GameObject source, Transform parent, Dictionary<Object, Object> map)
         {
             Scene scene = parent ? parent.gameObject.scene : SceneManager.GetActiveScene();
-            var copy = new GameObject(source.name, source.transform is RectTransform, scene) { _activeSelf = source._activeSelf, tag = source.tag };
+            var copy = new GameObject(source.name, source.transform is RectTransform, scene) { _activeSelf = source._activeSelf };
             map[source] = copy;
             Transform t = copy.transform;
             t.localPosition = source.transform.localPosition;
@@ -238,7 +237,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public override string name { get => gameObject.name; set => gameObject.name = value; }
         public Transform transform => gameObject.transform;
-        public string tag => gameObject.tag;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
