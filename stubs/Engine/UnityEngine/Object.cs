@@ -88,11 +88,8 @@ namespace UnityEngine
         public GameObject() : this("New Game Object") { }
         /// <summary>A RectTransform among the types takes the Transform's place, as in Unity.</summary>
         public GameObject(string name, params Type[] components)
+            : this(name, components.Contains(typeof(RectTransform)), SceneManager.GetActiveScene())
         {
-            this.name = name;
-            AddComponentInternal(components.Contains(typeof(RectTransform)) ? typeof(RectTransform) : typeof(Transform));
-            scene = SceneManager.GetActiveScene();
-            scene.data.roots.Add(this);
             foreach (Type t in components.Where(t => t != typeof(RectTransform))) AddComponent(t);
         }
         internal static GameObject CreateIn(Scene scene, string name, Transform parent)
