@@ -68,7 +68,6 @@ namespace ScheduleDedicatedServerClientMod.Tests
         }
 
         static Multipass Transport => (Multipass)InstanceFinder.TransportManager.Transport;
-        static string ConnectText => Named("ServerConnectInfo").GetComponentInChildren<Text>().text;
 
         /// <summary>Joins from the Direct tab as the player does and waits for the game to count as loaded.</summary>
         void Join(string address)
@@ -94,7 +93,6 @@ namespace ScheduleDedicatedServerClientMod.Tests
                 if (ServerManager.ForceTugboatConnect) InstanceFinder.ClientManager.StopConnection();
                 EngineLoop.RunUntil(() => !ServerManager.ForceTugboatConnect && !LoadManager.Instance.IsLoading, 10);
                 ServerManager.IS_CONSOLE_ALLOWED = false;
-                ServerHistory.ClearHistory();
             }
             server.Dispose();
             base.Dispose();
@@ -218,8 +216,6 @@ namespace ScheduleDedicatedServerClientMod.Tests
     /// <summary>The routing and popups of joining, with nothing to join.</summary>
     public class JoinRuleTests : GameTest
     {
-        static string ConnectText => Named("ServerConnectInfo").GetComponentInChildren<Text>().text;
-
         public override void Dispose()
         {
             using (OnMainThread())
@@ -228,7 +224,6 @@ namespace ScheduleDedicatedServerClientMod.Tests
                 EngineLoop.RunFor(0.6f); // a join's 500 ms wait ends
                 Named("ServerConnectInfo").GetComponentInChildren<Button>().Click();
                 Singleton<Lobby>.Instance.LobbyID = 0;
-                ServerHistory.ClearHistory();
             }
             base.Dispose();
         }

@@ -96,6 +96,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
         protected static GameObject Named(string name) => DalviraServerMenu.FindGOByName(DalviraServerMenu.Instance.gameObject, name);
         protected static GameObject Page(string name) => Named("Pages").transform.Find(name).gameObject;
         protected static float Alpha(GameObject page) => page.GetComponent<CanvasGroup>().alpha;
+        protected static string ConnectText => Named("ServerConnectInfo").GetComponentInChildren<UnityEngine.UI.Text>().text;
 
         public override void Dispose()
         {

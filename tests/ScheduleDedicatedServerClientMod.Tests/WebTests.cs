@@ -42,7 +42,6 @@ namespace ScheduleDedicatedServerClientMod.Tests
             foreach (WebApplication app in apps) Task.Run(() => app.DisposeAsync().AsTask()).Wait();
             DalviraServerMenu.SERVER_URL = serverUrl;
             (ServerManager.requestedIp, ServerManager.UDPPort) = (requestedIp, udpPort);
-            ServerHistory.ClearHistory();
             undo();
             base.Dispose();
         }
