@@ -750,6 +750,7 @@ public class DalviraServerMenu : MonoBehaviour
 
     public void RefreshHistoryList() {
         SetNoHistoryText("Retrieving history...");
+        historyCount = 0;
 
         // destroy all previous children
         foreach (Transform child in recentServersListParent.transform)
@@ -831,6 +832,7 @@ public class DalviraServerMenu : MonoBehaviour
     public async void RefreshServerList()
     {
         SetNoServerText("Retrieving servers...");
+        serversCount = 0;
 
         // destroy all previous children
         foreach (Transform child in serverListParent.transform)

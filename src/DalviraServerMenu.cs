@@ -977,6 +977,7 @@ namespace ScheduleDedicatedServerClientMod
         public void RefreshHistoryList()
         {
             SetNoHistoryText("Retrieving history...");
+            historyCount = 0;
             foreach (Transform child in recentServersListParent.transform)
                 Destroy(child.gameObject);
 
@@ -1058,6 +1059,7 @@ namespace ScheduleDedicatedServerClientMod
         public async void RefreshServerList()
         {
             SetNoServerText("Retrieving servers...");
+            serversCount = 0;
             foreach (Transform child in serverListParent.transform)
                 Destroy(child.gameObject);
             ServerFetcher client = new ServerFetcher(SERVER_URL);
@@ -1215,12 +1217,17 @@ namespace ScheduleDedicatedServerClientMod
                 await Task.Delay(200);
                 ToggleMenu(0);
                 // Parsing happens only after the transport switch and menu close. Non-numeric
-                // input or 0 ends with an "Invalid Lobby ID." popup and never reaches JoinLobby.
+                // input or 0 opens the menu again with an "Invalid Lobby ID." popup and never
+                // reaches JoinLobby.
                 if (!ulong.TryParse(ip, out ulong steam) || steam == 0)
                 {
+                    ToggleMenu(1);
                     ShowConnectInfo("Invalid Lobby ID.");
                     return;
                 }
+                // The join goes on in Steam: the popup is put away so that it isn't there when the
+                // menu opens again, where its Close would end the game joined.
+                HideUI(connectUI.GetComponent<CanvasGroup>(), true, 0.1f);
                 SteamMatchmaking.JoinLobby(new CSteamID(steam));
                 return;
             }

@@ -16,6 +16,7 @@ namespace ScheduleDedicatedServerClientMod {
         [Serializable]
         public class ClientVoicePacket {
             public int packetId { get; set; }
+            [JsonProperty("msg")]
             public string data { get; set; }
             public bool isDisposal { get; set; }
             public bool compressed { get; set; }
@@ -68,8 +69,8 @@ namespace ScheduleDedicatedServerClientMod {
         }
 
         public static void OnPlayerDisconnected(string playerCode) {
-            if (playerPacketIds.ContainsKey(playerCode)) playerPacketIds.Remove(playerCode);
             SendDisposalPacketForDisconnectedPlayer(playerCode);
+            if (playerPacketIds.ContainsKey(playerCode)) playerPacketIds.Remove(playerCode);
         }
 
         private static void SendDisposalPacketForDisconnectedPlayer(string playerCode) {

@@ -92,13 +92,13 @@ namespace ScheduleDedicatedServerClientMod
         // Method to handle player disconnections
         public static void OnPlayerDisconnected(string playerCode)
         {
-            // Clean up player data
-            if (playerPacketIds.ContainsKey(playerCode))
-                playerPacketIds.Remove(playerCode);
-
             // Send a disposal packet to all clients to indicate this player has disconnected
 
             SendDisposalPacketForDisconnectedPlayer(playerCode);
+
+            // Clean up player data
+            if (playerPacketIds.ContainsKey(playerCode))
+                playerPacketIds.Remove(playerCode);
         }
 
         // Send a disposal packet to all clients when a player disconnects

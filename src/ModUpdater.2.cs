@@ -145,7 +145,7 @@ namespace ScheduleDedicatedServerClientMod {
         }
 
         private System.Collections.IEnumerator DownloadZipFile() {
-            UnityWebRequest request = UnityWebRequest.Get(downloadUrl);
+            using UnityWebRequest request = UnityWebRequest.Get(downloadUrl);
             request.downloadHandler = new DownloadHandlerFile(downloadPath);
 
             request.SendWebRequest();

@@ -189,7 +189,7 @@ namespace ScheduleDedicatedServerClientMod
 
         private IEnumerator DownloadZipFile()
         {
-            UnityWebRequest request = UnityWebRequest.Get(downloadUrl);
+            using UnityWebRequest request = UnityWebRequest.Get(downloadUrl);
             request.downloadHandler = new DownloadHandlerFile(downloadPath);
 
             request.SendWebRequest();

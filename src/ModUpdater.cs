@@ -241,7 +241,7 @@ namespace ScheduleDedicatedServerClientMod
         private IEnumerator DownloadZipFile()
         {
             // Create the UnityWebRequest to download the zip file
-            UnityWebRequest request = UnityWebRequest.Get(this.downloadUrl);
+            using UnityWebRequest request = UnityWebRequest.Get(this.downloadUrl);
 
             // Set up the download handler to store the data in a file
             request.downloadHandler = new DownloadHandlerFile(this.downloadPath);

@@ -11,6 +11,7 @@ using ScheduleOne.ObjectScripts;
 using ScheduleOne.Property;
 using Steamworks;
 using System;
+using System.Globalization;
 using System.Linq;
 using UnityEngine;
 using FishNet;
@@ -105,17 +106,22 @@ namespace ScheduleDedicatedServerClientMod
             if (int.TryParse(value, out int intResult))
                 return intResult;
 
-            // Try float
-            if (float.TryParse(value, out float floatResult))
+            // Try long (a Steam ID is too big for an int, and a float would round it)
+            if (long.TryParse(value, out long longResult))
+                return longResult;
+
+            // Try float, with "." as the decimal point whatever the player's culture; a comma list
+            // is a vector or a colour
+            if (!value.Contains(",") && float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float floatResult))
                 return floatResult;
 
             // Try Vector3 (format: "x,y,z")
             if (value.Contains(",") && value.Split(',').Length == 3)
             {
                 string[] parts = value.Split(',');
-                if (float.TryParse(parts[0], out float x) &&
-                    float.TryParse(parts[1], out float y) &&
-                    float.TryParse(parts[2], out float z))
+                if (float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x) &&
+                    float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y) &&
+                    float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float z))
                 {
                     return new Vector3(x, y, z);
                 }
@@ -125,13 +131,13 @@ namespace ScheduleDedicatedServerClientMod
             if (value.Contains(",") && (value.Split(',').Length == 4 || value.Split(',').Length == 3))
             {
                 string[] parts = value.Split(',');
-                if (float.TryParse(parts[0], out float r) &&
-                    float.TryParse(parts[1], out float g) &&
-                    float.TryParse(parts[2], out float b))
+                if (float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float r) &&
+                    float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float g) &&
+                    float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float b))
                 {
                     float a = 1.0f;
                     // If the fourth part does not parse, alpha stays 1 instead of failing.
-                    if (parts.Length == 4 && float.TryParse(parts[3], out float alpha))
+                    if (parts.Length == 4 && float.TryParse(parts[3], NumberStyles.Float, CultureInfo.InvariantCulture, out float alpha))
                         a = alpha;
 
                     return new Color(r, g, b, a);
@@ -309,6 +315,8 @@ namespace ScheduleDedicatedServerClientMod
                     if (paramValue.Type == Newtonsoft.Json.Linq.JTokenType.Object ||
                         paramValue.Type == Newtonsoft.Json.Linq.JTokenType.Array)
                     {
+                        // An array gives the components in order: [x, y, z]
+                        if (paramValue.Type == Newtonsoft.Json.Linq.JTokenType.Array) paramValue = new Newtonsoft.Json.Linq.JObject(paramValue.Zip(new[] { "x", "y", "z" }, (v, n) => new Newtonsoft.Json.Linq.JProperty(n, v)));
                         float x = paramValue["x"] != null ? paramValue["x"].Value<float>() : 0f;
                         float y = paramValue["y"] != null ? paramValue["y"].Value<float>() : 0f;
                         float z = paramValue["z"] != null ? paramValue["z"].Value<float>() : 0f;
@@ -322,6 +330,8 @@ namespace ScheduleDedicatedServerClientMod
                     if (paramValue.Type == Newtonsoft.Json.Linq.JTokenType.Object ||
                         paramValue.Type == Newtonsoft.Json.Linq.JTokenType.Array)
                     {
+                        // An array gives the channels in order: [r, g, b] or [r, g, b, a]
+                        if (paramValue.Type == Newtonsoft.Json.Linq.JTokenType.Array) paramValue = new Newtonsoft.Json.Linq.JObject(paramValue.Zip(new[] { "r", "g", "b", "a" }, (v, n) => new Newtonsoft.Json.Linq.JProperty(n, v)));
                         float r = paramValue["r"] != null ? paramValue["r"].Value<float>() : 0f;
                         float g = paramValue["g"] != null ? paramValue["g"].Value<float>() : 0f;
                         float b = paramValue["b"] != null ? paramValue["b"].Value<float>() : 0f;

@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using System.Reflection;
 using Newtonsoft.Json.Linq;
+using System.Globalization;
 
 namespace ScheduleDedicatedServerClientMod
 {
@@ -42,17 +43,22 @@ namespace ScheduleDedicatedServerClientMod
             if (int.TryParse(value, out int intVal))
                 return intVal;
 
-            // Float; a comma list is a vector or a colour, which float parsing would read as 123
-            if (!value.Contains(",") && float.TryParse(value, out float floatVal))
+            // Long (a Steam ID is too big for an int, and a float would round it)
+            if (long.TryParse(value, out long longVal))
+                return longVal;
+
+            // Float, with "." as the decimal point whatever the player's culture; a comma list is
+            // a vector or a colour
+            if (!value.Contains(",") && float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float floatVal))
                 return floatVal;
 
             // Vector3 (format: "x,y,z")
             if (value.Contains(",") && value.Split(',').Length == 3)
             {
                 string[] parts = value.Split(',');
-                if (float.TryParse(parts[0], out float x) &&
-                    float.TryParse(parts[1], out float y) &&
-                    float.TryParse(parts[2], out float z))
+                if (float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x) &&
+                    float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y) &&
+                    float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float z))
                 {
                     return new Vector3(x, y, z);
                 }
@@ -62,13 +68,13 @@ namespace ScheduleDedicatedServerClientMod
             if (value.Contains(",") && (value.Split(',').Length == 4 || value.Split(',').Length == 3))
             {
                 string[] parts = value.Split(',');
-                if (float.TryParse(parts[0], out float r) &&
-                    float.TryParse(parts[1], out float g) &&
-                    float.TryParse(parts[2], out float b))
+                if (float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float r) &&
+                    float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float g) &&
+                    float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float b))
                 {
                     // If the fourth part doesn't parse, the three-argument Color is used, which
                     // sets alpha to 1.
-                    if (parts.Length == 4 && float.TryParse(parts[3], out float a))
+                    if (parts.Length == 4 && float.TryParse(parts[3], NumberStyles.Float, CultureInfo.InvariantCulture, out float a))
                         return new UnityEngine.Color(r, g, b, a);
                     return new UnityEngine.Color(r, g, b);
                 }
@@ -269,6 +275,8 @@ namespace ScheduleDedicatedServerClientMod
                 {
                     if (paramValue.Type == JTokenType.Object || paramValue.Type == JTokenType.Array)
                     {
+                        // An array gives the components in order: [x, y, z]
+                        if (paramValue.Type == JTokenType.Array) paramValue = new JObject(paramValue.Zip(new[] { "x", "y", "z" }, (v, n) => new JProperty(n, v)));
                         float x = paramValue["x"] != null ? paramValue["x"].Value<float>() : 0;
                         float y = paramValue["y"] != null ? paramValue["y"].Value<float>() : 0;
                         float z = paramValue["z"] != null ? paramValue["z"].Value<float>() : 0;
@@ -281,6 +289,8 @@ namespace ScheduleDedicatedServerClientMod
                 {
                     if (paramValue.Type == JTokenType.Object || paramValue.Type == JTokenType.Array)
                     {
+                        // An array gives the channels in order: [r, g, b] or [r, g, b, a]
+                        if (paramValue.Type == JTokenType.Array) paramValue = new JObject(paramValue.Zip(new[] { "r", "g", "b", "a" }, (v, n) => new JProperty(n, v)));
                         float r = paramValue["r"] != null ? paramValue["r"].Value<float>() : 0;
                         float g = paramValue["g"] != null ? paramValue["g"].Value<float>() : 0;
                         float b = paramValue["b"] != null ? paramValue["b"].Value<float>() : 0;

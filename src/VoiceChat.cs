@@ -86,6 +86,7 @@ namespace ScheduleDedicatedServerClientMod
                 if (Microphone.devices.Contains(micToRestart))
                 {
                     Microphone.GetDeviceCaps(micToRestart, out _, out max);
+                    if (max == 0) max = 44100; // zero: the device takes any rate
                     int sampleRate = max / SAMPLE_RATE_DIVISOR;
                     listening = Microphone.Start(micToRestart, true, 1, sampleRate);
                     lastPos = 0;
@@ -120,7 +121,7 @@ namespace ScheduleDedicatedServerClientMod
             if (volume < 0 || volume > 100)
                 return;
 
-            sendM = volume / 50f;
+            sendM = volume / 100f;
             INPUT_VOLUME = volume;
         }
 
@@ -391,11 +392,12 @@ namespace ScheduleDedicatedServerClientMod
 
                 if (expiredPackets.Count > 0)
                 {
-                    // If we have expired packets that we're waiting for, skip ahead
-                    if (expiredPackets.Contains(lastReceivedPacketIds[steamid] + 1))
+                    // The packet awaited never came (it is played on arrival): skip past it to the
+                    // first expired packet after it and play on from there
+                    if (expiredPackets.Any(id => id > lastReceivedPacketIds[steamid]))
                     {
-                        int maxExpired = expiredPackets.Max();
-                        lastReceivedPacketIds[steamid] = maxExpired;
+                        lastReceivedPacketIds[steamid] = expiredPackets.Where(id => id > lastReceivedPacketIds[steamid]).Min() - 1;
+                        ProcessPendingPackets(steamid);
                     }
 
                     // Remove expired packets
@@ -422,6 +424,7 @@ namespace ScheduleDedicatedServerClientMod
             {
                 isPTTKeyDown = true;
                 pttReleaseTime = DateTime.MaxValue; // Reset release time when key is pressed
+                lastPos = Microphone.GetPosition(activeMic); // a mic kept recording (listen to myself) sends nothing from before the press
 
                 if (SHOW_SELF_INDICATOR)
                     ShowUI(selfTalkIcon);
@@ -771,6 +774,7 @@ namespace ScheduleDedicatedServerClientMod
             if (SetValidMicDevice(a.isListen))
             {
                 Microphone.GetDeviceCaps(a.isListen, out _, out max);
+                if (max == 0) max = 44100; // zero: the device takes any rate
 
                 int sampleRate = max / SAMPLE_RATE_DIVISOR;
                 int channels = OPTIMIZE_MONO ? 1 : 2;
@@ -805,6 +809,7 @@ namespace ScheduleDedicatedServerClientMod
             source.maxDistance = PROXIMITYBASED ? 10f : float.MaxValue;
             source.minDistance = PROXIMITYBASED ? 5f : 1f;
             source.clip = AudioClip.Create("voice_initial", 44100, 1, 44100, false);
+            source.Play(); // voice in this clip's own format is written into it without a new Play
 
             var talkIcon = UnityEngine.Object.Instantiate(otherTalkIcon, Vector3.zero, Quaternion.identity, parent);
             talkIcon.AddComponent<SDSTalkIcon>();
@@ -992,7 +997,7 @@ namespace ScheduleDedicatedServerClientMod
                 audio.clip = clip;
 
                 audio.timeSamples = pos;
-                audio.volume = 1f;
+                audio.volume = OUTPUT_VOLUME / 100f;
                 audio.Play();
             }
             else clip = audio.clip;

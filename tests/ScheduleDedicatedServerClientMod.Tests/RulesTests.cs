@@ -158,6 +158,16 @@ namespace ScheduleDedicatedServerClientMod.Tests
             Assert.Equal("text", values[5]);
             Assert.Null(values[6]);
             Assert.Empty(PluginAPIExtensions.ConvertStringParameters(null));
+            Assert.Equal(76561198000000001L, PluginAPIExtensions.ConvertStringToTypedValue("76561198000000001"));
+
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(0.5f, PluginAPIExtensions.ConvertStringToTypedValue("0.5"));
+                Assert.Equal(new Vector3(1.5f, 2, 3), PluginAPIExtensions.ConvertStringToTypedValue("1.5,2,3"));
+            }
+            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
         }
 
         static void Target(int count, KeyCode key, Vector2 at) { }
@@ -179,6 +189,8 @@ namespace ScheduleDedicatedServerClientMod.Tests
         {
             Assert.Equal(new Vector3(1, 0, 3), PluginAPIExtensions.ConvertParameter(JToken.Parse("{\"x\":1,\"z\":3}"), "Vector3"));
             Assert.Equal(new Color(1, 0, 0, 1), PluginAPIExtensions.ConvertParameter(JToken.Parse("{\"r\":1}"), "Color"));
+            Assert.Equal(new Vector3(1, 2, 3), PluginAPIExtensions.ConvertParameter(JToken.Parse("[1,2,3]"), "Vector3"));
+            Assert.Equal(new Color(1, 0, 0, 0.5f), PluginAPIExtensions.ConvertParameter(JToken.Parse("[1,0,0,0.5]"), "Color"));
             Assert.Equal(KeyCode.F9, PluginAPIExtensions.ConvertParameter(JToken.Parse("\"f9\""), "KeyCode"));
             Assert.Equal(5L, PluginAPIExtensions.ConvertParameter(JToken.Parse("\"5\""), "System.Int64"));
             Assert.Equal("abc", PluginAPIExtensions.ConvertParameter(JToken.Parse("\"abc\""), "NoSuchType"));

@@ -257,10 +257,12 @@ namespace ScheduleDedicatedServerClientMod.Tests
             using var main = OnMainThread();
             DalviraServerMenu.Instance.JoinServer("109775240000000000");
             Assert.True(EngineLoop.RunUntil(() => Printed.Contains("[Steam] JoinLobby 109775240000000000")));
+            Assert.Equal(0f, Alpha(Named("ServerConnectInfo")));
             Assert.IsType<FishySteamworks.FishySteamworks>(((Multipass)InstanceFinder.TransportManager.Transport).ClientTransport);
 
             DalviraServerMenu.Instance.JoinServer("notanumber1");
             Assert.True(EngineLoop.RunUntil(() => ConnectText == "Invalid Lobby ID."));
+            Assert.True(DalviraServerMenu.IsShown);
 
             Singleton<Lobby>.Instance.LobbyID = 109775240000000077;
             DalviraServerMenu.Instance.JoinServer("109775240000000077");

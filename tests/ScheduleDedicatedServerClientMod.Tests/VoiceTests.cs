@@ -126,8 +126,9 @@ namespace ScheduleDedicatedServerClientMod.Tests
                 .GetField("pendingPackets", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             foreach (VoiceChat.VoicePacket packet in pending[Code].Values) packet.ReceivedTime = packet.ReceivedTime.AddSeconds(-4);
             VoiceChat.CleanupExpiredPackets();
+            Assert.Equal(.3f, Heard(player)); // 1 never came: 2 is played
             Receive(1, .2f);
-            Assert.Equal(.2f, Heard(player));
+            Assert.Equal(.3f, Heard(player)); // too late: dropped
         }
 
         [Fact]
@@ -165,7 +166,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
             if (!harmony.GetPatchedMethods().Any())
                 harmony.Patch(AccessTools.Method(typeof(ClientMessageHandler), nameof(ClientMessageHandler.SendMessage)), new HarmonyMethod(typeof(VoiceTests), nameof(Capture)));
             if (SceneManager.GetActiveScene().name != "Main") SceneManager.LoadScene("Main");
-            UseMic(wav);
+            if (wav != null) UseMic(wav);
             Sent.Clear();
             Input.Hold(KeyCode.X);
             Assert.True(EngineLoop.RunUntil(() => Sent.Count >= 4));
@@ -185,7 +186,8 @@ namespace ScheduleDedicatedServerClientMod.Tests
                 Assert.All(Samples(packet), s => Assert.Equal(0f, s));
             }
             var random = new Random(1);
-            foreach (JObject packet in Talk(Wav("noise.wav", 100, i => random.NextSingle() * 2 - 1)))
+            VoiceChat.UpdateInputVolume(37); // scaled, the samples fill whole floats, which don't compress
+            foreach (JObject packet in Talk(Wav("noise.wav", 44100, i => random.NextSingle() * 2 - 1)))
             {
                 Assert.False((bool)packet["compressed"]);
                 Assert.Contains(Samples(packet), s => s != 0f);
@@ -198,15 +200,26 @@ namespace ScheduleDedicatedServerClientMod.Tests
             using var main = OnMainThread();
             string wav = Wav("levels.wav", 100, i => i % 2 == 0 ? .25f : -.05f);
             float[] loud = Talk(wav).SelectMany(Samples).ToArray();
-            Assert.Equal(.5f, loud.Max(), 3); // 100 doubles
-            Assert.Equal(-.1f, loud.Min(), 3);
+            Assert.Equal(.25f, loud.Max(), 3); // 100 keeps the level
+            Assert.Equal(-.05f, loud.Min(), 3);
 
-            VoiceChat.UpdateInputVolume(25);
+            VoiceChat.UpdateInputVolume(50);
             VoiceChat.ENABLE_NOISE_GATE = true;
             VoiceChat.NOISE_GATE_THRESHOLD = .1f;
             float[] gated = Talk(wav).SelectMany(Samples).ToArray();
             Assert.Equal(.125f, gated.Max(), 3);
             Assert.Equal(0f, gated.Min(), 3);
+        }
+
+        [Fact]
+        public void ListeningToMyselfSendsNothingFromBeforeThePress()
+        {
+            using var main = OnMainThread();
+            VoiceChat.listenSelf = true;
+            SceneManager.LoadScene("Main");
+            UseMic(Wav("talk.wav", 8000, i => .25f));
+            EngineLoop.RunUntil(() => false, .6f);
+            Assert.True(Samples(Talk(null)[0]).Length < VoiceChat.max / 5);
         }
     }
 }

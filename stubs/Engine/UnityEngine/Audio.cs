@@ -74,10 +74,10 @@ namespace UnityEngine
 
         public static string[] devices => !string.IsNullOrEmpty(WavPath) && File.Exists(WavPath) ? new[] { DeviceName } : new string[0];
 
+        /// <summary>Zero and zero, as for a device that takes any rate: the file is resampled to the rate asked.</summary>
         public static void GetDeviceCaps(string deviceName, out int minFreq, out int maxFreq)
         {
-            LoadWav();
-            minFreq = maxFreq = wavRate;
+            minFreq = maxFreq = 0;
         }
 
         public static AudioClip Start(string deviceName, bool loop, int lengthSec, int frequency)
