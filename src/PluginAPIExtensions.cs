@@ -47,9 +47,9 @@ namespace ScheduleDedicatedServerClientMod
             if (long.TryParse(value, out long longVal))
                 return longVal;
 
-            // Float, with "." as the decimal point whatever the player's culture; a comma list is
-            // a vector or a colour
-            if (!value.Contains(",") && float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float floatVal))
+            // Float, with "." as the decimal point whatever the player's culture and no group
+            // separators, so a comma list goes on to the vector and colour below
+            if (float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float floatVal))
                 return floatVal;
 
             // Vector3 (format: "x,y,z")
