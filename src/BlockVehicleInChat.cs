@@ -4,7 +4,7 @@ using ScheduleOne.DevUtilities;
 using ScheduleOne.PlayerScripts;
 using UnityEngine;
 
-namespace ScheduleDedicatedServerClientMod;
+namespace ScheduleDedicatedServerClientMod.Repeat2;
 
 public class BlockVehicleInChat
 {

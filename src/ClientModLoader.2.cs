@@ -4,7 +4,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-namespace ScheduleDedicatedServerClientMod;
+namespace ScheduleDedicatedServerClientMod.Repeat2;
 
 
 /// <summary>

@@ -9,7 +9,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Console = ScheduleOne.Console;
 
-namespace ScheduleDedicatedServerClientMod;
+namespace ScheduleDedicatedServerClientMod.Repeat2;
 
 public class ConsoleCommandSentPatch
 {

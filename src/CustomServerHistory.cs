@@ -4,7 +4,7 @@ using System.Linq;
 using Newtonsoft.Json;
 using UnityEngine;
 
-namespace ScheduleDedicatedServerClientMod
+namespace ScheduleDedicatedServerClientMod.Repeat2
 {
     public static class ServerHistory
     {

@@ -12,7 +12,7 @@ using ScheduleOne.UI;
 using ScheduleOne.UI.MainMenu;
 using Steamworks;
 using UnityEngine;
-namespace ScheduleDedicatedServerClientMod;
+namespace ScheduleDedicatedServerClientMod.Repeat2;
 
 /// <summary>
 /// Harmony patches applied by PatchAll at startup. Each nested class patches one game or library

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace ScheduleDedicatedServerClientMod {
+namespace ScheduleDedicatedServerClientMod.Repeat2 {
     public class HKeybindManager : MonoBehaviour {
         //button name, button
         private Dictionary<string, Button> keybindButtons = new Dictionary<string, Button>();

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace ScheduleDedicatedServerClientMod
+namespace ScheduleDedicatedServerClientMod.Repeat3
 {
     public class HKeybindManager : MonoBehaviour
     {

@@ -5,7 +5,7 @@ using FishNet.Transporting.Multipass;
 using FishNet.Transporting.Tugboat;
 using ScheduleDedicatedServerClientMod;
 
-namespace ScheduleDedicatedServerClientMod;
+namespace ScheduleDedicatedServerClientMod.Repeat2;
 
 [HarmonyPatch(typeof(FishNet.Managing.Client.ClientManager))]
 [HarmonyPatch(nameof(FishNet.Managing.Client.ClientManager.StartConnection))]

@@ -8,7 +8,7 @@ using FishNet.Transporting;
 using UnityEngine.Networking;
 using UnityEngine;
 
-namespace ScheduleDedicatedServerClientMod {
+namespace ScheduleDedicatedServerClientMod.Repeat2 {
     public class HostVoiceChat {
         //packet id, for player ID
         public static Dictionary<string, int> playerPacketIds = new Dictionary<string, int>();

@@ -8,7 +8,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using static ScheduleDedicatedServerClientMod.DalviraServerMenu;
 
-namespace ScheduleDedicatedServerClientMod {
+namespace ScheduleDedicatedServerClientMod.Repeat2 {
     public class ModUpdater : MonoBehaviour {
         public string downloadUrl = "https://www.clientmod-updates.example/static/SyteRia.zip";
         public static string CURRENT_VERSION = "";

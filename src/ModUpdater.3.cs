@@ -13,7 +13,7 @@ using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
-namespace ScheduleDedicatedServerClientMod
+namespace ScheduleDedicatedServerClientMod.Repeat3
 {
     public class ModUpdater : MonoBehaviour
     {

@@ -18,7 +18,7 @@ using FishNet;
 using FishNet.Connection;
 using FishNet.Object;
 using FishNet.Serializing;
-namespace ScheduleDedicatedServerClientMod
+namespace ScheduleDedicatedServerClientMod.Repeat2
 {
     public static class PluginAPIExtensions
     {

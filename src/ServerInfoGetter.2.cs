@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 using System.Threading.Tasks;
 using System.Net.Http;
 
-namespace ScheduleDedicatedServerClientMod
+namespace ScheduleDedicatedServerClientMod.Repeat2
 {
     /// <summary>
     /// Fetches one server's details from the web service; one instance is bound to a single server

@@ -8,7 +8,7 @@ using ScheduleOne.UI.Settings;
 using UnityEngine;
 using Steamworks;
 
-namespace ScheduleDedicatedServerClientMod
+namespace ScheduleDedicatedServerClientMod.Repeat2
 {
     /// <summary>
     /// Static state read by the Harmony patches. ForceTugboatConnect switches connection and

@@ -2,7 +2,7 @@ using ScheduleOne.AvatarFramework.Customization;
 using ScheduleOne.DevUtilities;
 using ScheduleOne.UI;
 
-namespace ScheduleDedicatedServerClientMod;
+namespace ScheduleDedicatedServerClientMod.Repeat2;
 
 public class ServerSleepFixPatch
 {

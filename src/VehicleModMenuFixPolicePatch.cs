@@ -2,7 +2,7 @@ using System.Linq;
 using ScheduleOne.UI;
 using ScheduleOne.Vehicles.Modification;
 
-namespace ScheduleDedicatedServerClientMod;
+namespace ScheduleDedicatedServerClientMod.Repeat2;
 
 public class VehicleModMenuFixPolicePatch
 {

@@ -11,7 +11,7 @@ using ScheduleOne.DevUtilities;
 using UnityEngine;
 using System.Threading.Tasks;
 
-namespace Doorstop
+namespace Doorstop.Repeat2
 {
 	public class Entrypoint
 	{
