@@ -31,14 +31,14 @@ namespace ScheduleDedicatedServerClientMod
                 __instance.RegisterServerRpc(HMessageID, new ServerRpcDelegate(OnHMessageAsHostReceived));
             }
 
-            private static async void OnOldConsoleAccessReceived(PooledReader PooledReader0, Channel channel)
+            private static async void OnOldConsoleAccessReceived(PooledReader reader, Channel channel)
             {
-                bool enabled = PooledReader0.ReadBoolean();
+                bool enabled = reader.ReadBoolean();
             }
 
-            private static async void OnHMessageAsHostReceived(PooledReader PooledReader0, Channel channel, NetworkConnection conn)
+            private static async void OnHMessageAsHostReceived(PooledReader reader, Channel channel, NetworkConnection conn)
             {
-                string raw = PooledReader0.ReadString();
+                string raw = reader.ReadString();
                 if (!InstanceFinder.IsServer) return;
                 try
                 {
@@ -51,9 +51,9 @@ namespace ScheduleDedicatedServerClientMod
                 }
             }
 
-            private static async void OnHMessageReceived(PooledReader PooledReader0, Channel channel)
+            private static async void OnHMessageReceived(PooledReader reader, Channel channel)
             {
-                string raw = PooledReader0.ReadString();
+                string raw = reader.ReadString();
                 try
                 {
                     var msg = JsonConvert.DeserializeObject<HMessage>(raw);

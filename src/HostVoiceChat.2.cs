@@ -45,8 +45,8 @@ namespace ScheduleDedicatedServerClientMod.Repeat2 {
             switch (command) {
                 case "voicechat_raw":
                     try {
-                        Player recv = Player.GetPlayer(conn);
-                        if (!recv) return; // If player not found, skip processing
+                        Player player = Player.GetPlayer(conn);
+                        if (!player) return; // If player not found, skip processing
                         ClientVoicePacket clientPacket = JsonConvert.DeserializeObject<ClientVoicePacket>(data);
                         int packetId = clientPacket.packetId;
                         string audioData = clientPacket.data;
@@ -54,7 +54,7 @@ namespace ScheduleDedicatedServerClientMod.Repeat2 {
                         bool isCompressed = clientPacket.compressed;
 
                         ServerVoiceMessage serverMessage = new ServerVoiceMessage(
-                            recv.PlayerCode, audioData, packetId, isDisposal, isCompressed
+                            player.PlayerCode, audioData, packetId, isDisposal, isCompressed
                         );
 
 

@@ -36,11 +36,11 @@ namespace ScheduleDedicatedServerClientMod
     /// <summary>
     /// The receiver is never used. Both overloads always search Player.PlayerList.
     /// </summary>
-    public static Player GetPlayer(this Player a, NetworkConnection conn)
+    public static Player GetPlayer(this Player player, NetworkConnection conn)
     {
         return Player.PlayerList.GetPlayer(conn);
     }
-    public static Player GetPlayer(this Player a, string steamid)
+    public static Player GetPlayer(this Player player, string steamid)
     {
         return Player.PlayerList.GetPlayer(steamid);
     }

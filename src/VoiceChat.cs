@@ -43,16 +43,16 @@ namespace ScheduleDedicatedServerClientMod
         public static float perDB = (float)Math.Pow(2, 0.1);
         public static string activeMic = "";
         public static bool logging = true;
-        public static int max;
+        public static int maxFrequency;
         public static int lastPos = 0;
         public static DateTime lastSent;
-        public static float sendM = 1f; //input volume
-        public static float receM = 1f;
-        public static int sendI = 100; //voice chat send interval ms
-        public static AudioClip listening;
+        public static float inputGain = 1f; //input volume
+        public static float receiveGain = 1f;
+        public static int sendIntervalMs = 100; //voice chat send interval ms
+        public static AudioClip micClip;
         public static AudioSource audioSelf;
         public static bool listenSelf = true;
-        public static string listen { get { return (listenSelf || (SceneManager.GetActiveScene().name == "Main" && (Input.GetKey(PTTKey) || DateTime.UtcNow < pttReleaseTime))) ? activeMic : null; } }
+        public static string micToRecord { get { return (listenSelf || (SceneManager.GetActiveScene().name == "Main" && (Input.GetKey(PTTKey) || DateTime.UtcNow < pttReleaseTime))) ? activeMic : null; } }
         public static KeyCode PTTKey = KeyCode.X;
         public static bool isPTTKeyDown = false;
         public static DateTime pttReleaseTime = DateTime.MinValue;
@@ -75,7 +75,7 @@ namespace ScheduleDedicatedServerClientMod
             NOISE_GATE_THRESHOLD = Mathf.Clamp01(noiseGateThresh);
 
             // Update send interval
-            sendI = PACKET_INTERVAL;
+            sendIntervalMs = PACKET_INTERVAL;
 
             // Update microphone settings if active
             if (!string.IsNullOrEmpty(activeMic) && Microphone.IsRecording(activeMic))
@@ -85,10 +85,10 @@ namespace ScheduleDedicatedServerClientMod
 
                 if (Microphone.devices.Contains(micToRestart))
                 {
-                    Microphone.GetDeviceCaps(micToRestart, out _, out max);
-                    if (max == 0) max = 44100; // zero: the device takes any rate
-                    int sampleRate = max / SAMPLE_RATE_DIVISOR;
-                    listening = Microphone.Start(micToRestart, true, 1, sampleRate);
+                    Microphone.GetDeviceCaps(micToRestart, out _, out maxFrequency);
+                    if (maxFrequency == 0) maxFrequency = 44100; // zero: the device takes any rate
+                    int sampleRate = maxFrequency / SAMPLE_RATE_DIVISOR;
+                    micClip = Microphone.Start(micToRestart, true, 1, sampleRate);
                     lastPos = 0;
                 }
             }
@@ -121,7 +121,7 @@ namespace ScheduleDedicatedServerClientMod
             if (volume < 0 || volume > 100)
                 return;
 
-            sendM = volume / 100f;
+            inputGain = volume / 100f;
             INPUT_VOLUME = volume;
         }
 
@@ -409,9 +409,9 @@ namespace ScheduleDedicatedServerClientMod
             }
         }
 
-        private struct ListenState { public DateTime time; public string isListen; };
+        private struct ListenState { public DateTime time; public string mic; };
 
-        public static string last = null;
+        public static string lastMic = null;
         public static bool Running = false;
 
         public static void Tick()
@@ -442,41 +442,41 @@ namespace ScheduleDedicatedServerClientMod
                 SendEmptyAudioPacket();
             }
 
-            data.isListen = listen;
+            data.mic = micToRecord;
             data.time = DateTime.UtcNow;
 
             // Handle listening state changes
-            if (data.isListen != last)
+            if (data.mic != lastMic)
             {
                 // End previous listening
-                if (!string.IsNullOrEmpty(last) && Microphone.IsRecording(last))
+                if (!string.IsNullOrEmpty(lastMic) && Microphone.IsRecording(lastMic))
                 {
                     // Send any remaining audio data before ending
-                    SendRemainingAudio(last);
+                    SendRemainingAudio(lastMic);
                     // Send empty packet to indicate end of voice
                     SendEmptyAudioPacket();
-                    Microphone.End(last);
+                    Microphone.End(lastMic);
                 }
 
                 // Start new listening
-                if (!string.IsNullOrEmpty(data.isListen))
+                if (!string.IsNullOrEmpty(data.mic))
                     StartRecording(ref data);
             }
             else
             {
                 // Verify recording state
-                if (string.IsNullOrEmpty(data.isListen))
+                if (string.IsNullOrEmpty(data.mic))
                 {
                     if (!string.IsNullOrEmpty(activeMic))
                         SetValidMicDevice(activeMic);
                 }
-                else if (!Microphone.IsRecording(data.isListen) || !listening)
+                else if (!Microphone.IsRecording(data.mic) || !micClip)
                 {
                     StartRecording(ref data);
                 }
-                else if ((data.time - lastSent).TotalMilliseconds >= sendI && (isPTTKeyDown || DateTime.UtcNow < pttReleaseTime))
+                else if ((data.time - lastSent).TotalMilliseconds >= sendIntervalMs && (isPTTKeyDown || DateTime.UtcNow < pttReleaseTime))
                 {
-                    SendAudioData(data.isListen);
+                    SendAudioData(data.mic);
                 }
             }
 
@@ -492,20 +492,20 @@ namespace ScheduleDedicatedServerClientMod
             {
                 CleanupExpiredPackets();
             }
-            last = data.isListen;
+            lastMic = data.mic;
         }
 
         private static void SendEmptyAudioPacket()
         {
-            if (!ENABLED || listening == null) return;
+            if (!ENABLED || micClip == null) return;
 
             try
             {
                 // Create a short block of silence (128 samples per channel)
-                float[] emptyData = new float[listening.channels * 128];
+                float[] emptyData = new float[micClip.channels * 128];
 
                 // Create voice data message with minimal data
-                Message_VoiceData voice = new Message_VoiceData(emptyData, max / SAMPLE_RATE_DIVISOR, 0, listening.channels);
+                Message_VoiceData voice = new Message_VoiceData(emptyData, maxFrequency / SAMPLE_RATE_DIVISOR, 0, micClip.channels);
 
                 // Send the message with disposal flag
                 SendVoiceMessage(voice.Message, true);
@@ -518,17 +518,17 @@ namespace ScheduleDedicatedServerClientMod
 
         private static void SendRemainingAudio(string mic)
         {
-            if (listening == null) return;
+            if (micClip == null) return;
 
             int position = Microphone.GetPosition(mic);
             if (position == lastPos) return; // No new audio
 
-            int length = (position - lastPos + (position < lastPos ? listening.samples : 0)) * listening.channels;
+            int length = (position - lastPos + (position < lastPos ? micClip.samples : 0)) * micClip.channels;
 
             if (length > 0)
             {
                 float[] data = new float[length];
-                listening.GetData(data, lastPos);
+                micClip.GetData(data, lastPos);
 
                 ApplyInputVolume(data);
 
@@ -539,7 +539,7 @@ namespace ScheduleDedicatedServerClientMod
                 // Create voice data message with adjusted settings
                 if (ENABLED)
                 {
-                    Message_VoiceData voice = new Message_VoiceData(data, max / SAMPLE_RATE_DIVISOR, lastPos, listening.channels);
+                    Message_VoiceData voice = new Message_VoiceData(data, maxFrequency / SAMPLE_RATE_DIVISOR, lastPos, micClip.channels);
                     SendVoiceMessage(voice.Message);
                 }
             }
@@ -560,7 +560,7 @@ namespace ScheduleDedicatedServerClientMod
 
         private static void ApplyInputVolume(float[] audioData)
         {
-            if (audioData == null || audioData.Length == 0 || sendM == 1f)
+            if (audioData == null || audioData.Length == 0 || inputGain == 1f)
                 return;
 
             for (int i = 0; i < audioData.Length; i++)
@@ -570,9 +570,9 @@ namespace ScheduleDedicatedServerClientMod
 
                 // Apply volume and clamp to avoid distortion
                 if (sample < 0)
-                    sample = Math.Max(sample * sendM, -1.0f);
+                    sample = Math.Max(sample * inputGain, -1.0f);
                 else
-                    sample = Math.Min(sample * sendM, 1.0f);
+                    sample = Math.Min(sample * inputGain, 1.0f);
 
                 audioData[i] = sample;
             }
@@ -584,12 +584,12 @@ namespace ScheduleDedicatedServerClientMod
             if (position == lastPos) return; // No new audio
 
             // Make sure to account for the correct number of channels
-            int length = (position - lastPos + (position < lastPos ? listening.samples : 0)) * listening.channels;
+            int length = (position - lastPos + (position < lastPos ? micClip.samples : 0)) * micClip.channels;
 
             if (length <= 0) return;
 
             float[] data = new float[length];
-            listening.GetData(data, lastPos);
+            micClip.GetData(data, lastPos);
 
             ApplyInputVolume(data);
 
@@ -598,7 +598,7 @@ namespace ScheduleDedicatedServerClientMod
             lastSent = DateTime.UtcNow;
 
             // Create voice data message with our adjusted settings
-            Message_VoiceData voice = new Message_VoiceData(data, max / SAMPLE_RATE_DIVISOR, lastPos, listening.channels);
+            Message_VoiceData voice = new Message_VoiceData(data, maxFrequency / SAMPLE_RATE_DIVISOR, lastPos, micClip.channels);
 
             // Send the message
             SendVoiceMessage(voice.Message);
@@ -616,7 +616,7 @@ namespace ScheduleDedicatedServerClientMod
                 string finalMessage = messageData;
                 bool isCompressed = false;
 
-                // Only compress large audio payloads if compression is enabled
+                // Only compress audio payloads if compression is enabled
                 if (COMPRESSION_LEVEL > 0 && !string.IsNullOrEmpty(messageData) && !isDisposal)
                 {
                     try
@@ -741,8 +741,7 @@ namespace ScheduleDedicatedServerClientMod
                         output.Write(buffer, 0, bytesRead);
                     }
 
-                    byte[] decompressedBytes = output.ToArray();
-                    return ByteArrayToString(decompressedBytes);
+                    return ByteArrayToString(output.ToArray());
                 }
             }
             catch (Exception ex)
@@ -767,19 +766,19 @@ namespace ScheduleDedicatedServerClientMod
             return false;
         }
 
-        private static void StartRecording(ref ListenState a)
+        private static void StartRecording(ref ListenState state)
         {
-            lastSent = a.time;
+            lastSent = state.time;
 
-            if (SetValidMicDevice(a.isListen))
+            if (SetValidMicDevice(state.mic))
             {
-                Microphone.GetDeviceCaps(a.isListen, out _, out max);
-                if (max == 0) max = 44100; // zero: the device takes any rate
+                Microphone.GetDeviceCaps(state.mic, out _, out maxFrequency);
+                if (maxFrequency == 0) maxFrequency = 44100; // zero: the device takes any rate
 
-                int sampleRate = max / SAMPLE_RATE_DIVISOR;
+                int sampleRate = maxFrequency / SAMPLE_RATE_DIVISOR;
                 int channels = OPTIMIZE_MONO ? 1 : 2;
 
-                listening = Microphone.Start(a.isListen, true, 1, sampleRate);
+                micClip = Microphone.Start(state.mic, true, 1, sampleRate);
                 lastPos = 0;
             }
         }
@@ -798,10 +797,10 @@ namespace ScheduleDedicatedServerClientMod
 
         public static AudioSource CreatePlayer(Transform parent, string name)
         {
-            GameObject player = new GameObject(name);
-            player.transform.SetParent(parent, false);
+            GameObject voiceObject = new GameObject(name);
+            voiceObject.transform.SetParent(parent, false);
 
-            AudioSource source = player.AddComponent<AudioSource>();
+            AudioSource source = voiceObject.AddComponent<AudioSource>();
             source.loop = true;
             source.volume = OUTPUT_VOLUME / 100f;
             source.rolloffMode = AudioRolloffMode.Linear;
@@ -953,10 +952,10 @@ namespace ScheduleDedicatedServerClientMod
 
         public Message_VoiceData() { }
 
-        public Message_VoiceData(float[] Data, int Max, int Position, int Channels)
+        public Message_VoiceData(float[] Data, int Frequency, int Position, int Channels)
         {
             data = Data;
-            frequency = Max;
+            frequency = Frequency;
             pos = Position;
             channels = Channels;
         }
@@ -968,7 +967,7 @@ namespace ScheduleDedicatedServerClientMod
             if (data.Length > clip.samples)
                 return;
 
-            if (receM != 0f)
+            if (receiveGain != 0f)
             {
                 for (int i = 0; i < data.Length; i++)
                 {
@@ -976,9 +975,9 @@ namespace ScheduleDedicatedServerClientMod
                     if (sample == 0) continue;
 
                     if (sample < 0)
-                        sample = Math.Max(sample * receM, -1.0f);
+                        sample = Math.Max(sample * receiveGain, -1.0f);
                     else
-                        sample = Math.Min(sample * receM, 1.0f);
+                        sample = Math.Min(sample * receiveGain, 1.0f);
 
                     data[i] = sample;
                 }

@@ -219,7 +219,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
             SceneManager.LoadScene("Main");
             UseMic(Wav("talk.wav", 8000, i => .25f));
             EngineLoop.RunUntil(() => false, .6f);
-            Assert.True(Samples(Talk(null)[0]).Length < VoiceChat.max / 5);
+            Assert.True(Samples(Talk(null)[0]).Length < VoiceChat.maxFrequency / 5);
         }
     }
 }
