@@ -118,9 +118,9 @@ namespace ScheduleDedicatedServerClientMod
             }
         }
 
-        async void SceneManager_activeSceneChanged(Scene arg0, Scene arg1)
+        async void SceneManager_activeSceneChanged(Scene previousScene, Scene newScene)
         {
-            string newSceneName = arg1.name;
+            string newSceneName = newScene.name;
             if (newSceneName == "Menu")
             {
                 // The Menu scene is rebuilt on each load, which removes the cloned button. It is
@@ -168,8 +168,6 @@ namespace ScheduleDedicatedServerClientMod
         {
             if (newState == LocalConnectionState.Stopping)
             {
-                LoadManager lm = Singleton<LoadManager>.Instance;
-
                 ForceDisconnect();
             }
             if (newState == LocalConnectionState.Stopped)
@@ -283,8 +281,7 @@ namespace ScheduleDedicatedServerClientMod
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
 
-            // The loading screen is closed after a short 0.5 s pause, and only if this exit opened
-            // it or it is still open.
+            // The loading screen is closed after a short 0.5 s pause, only if it is still open.
             if(loadingScreen && loadingScreen.IsOpen)
             {
                 yield return new WaitForSeconds(0.5f);
@@ -878,10 +875,10 @@ namespace ScheduleDedicatedServerClientMod
         public void CreateChat()
         {
             GameObject asset = assetBundle.LoadAsset<GameObject>("DalviraChat");
-            GameObject bat = Instantiate(asset, this.transform);
-            HideUI(bat.GetComponent<CanvasGroup>(), true, 0.1f);
-            bat.name = "DalviraChat";
-            bat.AddComponent<HChat>();
+            GameObject textChat = Instantiate(asset, this.transform);
+            HideUI(textChat.GetComponent<CanvasGroup>(), true, 0.1f);
+            textChat.name = "DalviraChat";
+            textChat.AddComponent<HChat>();
         }
 
         /// <summary>
@@ -891,18 +888,18 @@ namespace ScheduleDedicatedServerClientMod
         public void UpdateHistorySearch()
         {
             string searchText = FindGOByName(RecentServersPage, "Searchbar").GetComponent<InputField>().text;
-            int hiddenHistory = 0;
+            int visibleHistory = 0;
             foreach (RectTransform child in recentServersListParent.transform)
             {
                 if (child.name.ToLower().Contains(searchText.ToLower()))
                 {
                     child.gameObject.SetActive(true);
-                    hiddenHistory++;
+                    visibleHistory++;
                 }
                 else
                     child.gameObject.SetActive(false);
             }
-            if (hiddenHistory == 0)
+            if (visibleHistory == 0)
                 SetNoHistoryText("No recent servers found.");
             else
                 SetNoHistoryText();
@@ -911,7 +908,7 @@ namespace ScheduleDedicatedServerClientMod
         public void UpdateServerSearch()
         {
             string searchText = FindGOByName(ServerListPage, "Searchbar").GetComponent<InputField>().text;
-            int hiddenservers = 0;
+            int visibleServers = 0;
             foreach (RectTransform child in serverListParent.transform)
             {
                 // Entries named "...(steam)" stay hidden while self-hosted servers are off,
@@ -923,12 +920,12 @@ namespace ScheduleDedicatedServerClientMod
                 else if (child.name.ToLower().Contains(searchText.ToLower()))
                 {
                     child.gameObject.SetActive(true);
-                    hiddenservers++;
+                    visibleServers++;
                 }
                 else
                     child.gameObject.SetActive(false);
             }
-            if (hiddenservers == 0)
+            if (visibleServers == 0)
                 SetNoServerText("No servers found.");
             else
                 SetNoServerText();
@@ -1029,10 +1026,9 @@ namespace ScheduleDedicatedServerClientMod
                             }
                             else
                             {
-                                Text t = serverListItem.transform.Find("ServerName").GetComponent<Text>();
                                 // A failed lookup keeps the address as the name and marks it
                                 // offline.
-                                t.text += " <color=#a83232>(Offline)</color>";
+                                serverListItem.transform.Find("ServerName").GetComponent<Text>().text += " <color=#a83232>(Offline)</color>";
                             }
                         };
 
@@ -1066,7 +1062,6 @@ namespace ScheduleDedicatedServerClientMod
             List<ServerData> servers = await client.GetServers();
             if (servers != null)
             {
-                // find a server with a servername that ends with " | Whitelist"
                 foreach (ServerData server in servers)
                 {
                     // " | Whitelist" is removed from the shown name and turned into the
@@ -1078,7 +1073,7 @@ namespace ScheduleDedicatedServerClientMod
                         server.servername = server.servername.Replace(" | Whitelist", "");
                     }
                 }
-                // sort the servers by player count ensuring that servers with 0 players are always at the bottom and servers with DradeRio in their name are always at the bottom of the 0 player servers
+                // sort the servers by player count ensuring that servers with 0 players are always at the bottom and servers whose name starts with "A DradeRio" are always at the bottom of the 0 player servers
                 servers.Sort((a, b) =>
                 {
                     bool aIsDalvira = a.servername.StartsWith("A DradeRio") && a.players == 0;
@@ -1125,7 +1120,7 @@ namespace ScheduleDedicatedServerClientMod
                     serverListItem.transform.Find("Connect").GetComponent<Button>().onClick.AddListener(() =>
                     {
                         // The IPv6 loopback is rewritten because JoinServer needs a dot or
-                        // "localhost" to accept an address. "::1" alone would be dropped.
+                        // "localhost" to take the direct IP path.
                         if (ip == "::1")
                             ip = "localhost";
                         // Steam-listed servers are joined by Steam ID, which takes the lobby path
@@ -1204,13 +1199,12 @@ namespace ScheduleDedicatedServerClientMod
                 Debug.Log("Already connecting to a server.");
                 return;
             }
-            // Routing rule: input with no dot whose host (before any ":port") is not "localhost"
-            // and is longer than 8 characters is treated as a Steam lobby ID, for example
+            // Routing rule: input with no dot, longer than 8 characters in all, whose host (before
+            // any ":port") is not "localhost" is treated as a Steam lobby ID, for example
             // "109775240000000000". Anything else goes to the direct IP path below.
             if (!ip.Contains(".") && ip.Split(':')[0].ToLower() != "localhost" && ip.Length > 8)
             {
                 ShowConnectInfo($"Connecting to {displayName}...");
-                LoadManager lm = Singleton<LoadManager>.Instance;
                 ServerManager.ForceTugboatConnect = false;
                 Multipass _mp = InstanceFinder.TransportManager.Transport as Multipass;
                 _mp.SetClientTransport<FishySteamworks.FishySteamworks>();
@@ -1219,7 +1213,7 @@ namespace ScheduleDedicatedServerClientMod
                 // Parsing happens only after the transport switch and menu close. Non-numeric
                 // input or 0 opens the menu again with an "Invalid Lobby ID." popup and never
                 // reaches JoinLobby.
-                if (!ulong.TryParse(ip, out ulong steam) || steam == 0)
+                if (!ulong.TryParse(ip, out ulong lobbyId) || lobbyId == 0)
                 {
                     ToggleMenu(1);
                     ShowConnectInfo("Invalid Lobby ID.");
@@ -1228,7 +1222,7 @@ namespace ScheduleDedicatedServerClientMod
                 // The join goes on in Steam: the popup is put away so that it isn't there when the
                 // menu opens again, where its Close would end the game joined.
                 HideUI(connectUI.GetComponent<CanvasGroup>(), true, 0.1f);
-                SteamMatchmaking.JoinLobby(new CSteamID(steam));
+                SteamMatchmaking.JoinLobby(new CSteamID(lobbyId));
                 return;
             }
             if (string.IsNullOrWhiteSpace(ip) || (!ip.Contains(".") && ip.Split(':')[0].ToLower() != "localhost")) return;
@@ -1271,8 +1265,7 @@ namespace ScheduleDedicatedServerClientMod
         public void ShowConnectInfo(string message)
         {
             ShowUI(connectUI.GetComponent<CanvasGroup>(), false, 0.1f);
-            Text text = connectUI.GetComponentInChildren<Text>();
-            text.text = message;
+            connectUI.GetComponentInChildren<Text>().text = message;
         }
 
         /// <summary>
@@ -1407,7 +1400,7 @@ namespace ScheduleDedicatedServerClientMod
             Debug.Log("Game loaded as client");
             LoadingScreen.Instance.Close();
             lm.IsLoading = false;
-            // IsGameLoaded is set last. DoHeartbeats waits for this flag before it starts sending.
+            // IsGameLoaded is set last. The heartbeats start only once this flag is set.
             lm.IsGameLoaded = true;
         }
 

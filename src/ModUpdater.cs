@@ -55,9 +55,9 @@ namespace ScheduleDedicatedServerClientMod
             CURRENT_VERSION = Encoding.UTF8.GetString(DalviraServerMenu.GetEmbeddedFile("Version"));
 
             //On init, change the changelog version text.
-            var changeloggerText = DalviraServerMenu.FindGOByName(DalviraServerMenu.Instance.SettingsPage, "Changelog").transform.Find("Title").GetComponent<Text>();
+            var changelogTitle = DalviraServerMenu.FindGOByName(DalviraServerMenu.Instance.SettingsPage, "Changelog").transform.Find("Title").GetComponent<Text>();
 
-            changeloggerText.text = "Changelog v" + CURRENT_VERSION;
+            changelogTitle.text = "Changelog v" + CURRENT_VERSION;
 
             Debug.Log("SDSUpdate Current version: " + CURRENT_VERSION);
 
@@ -122,7 +122,7 @@ namespace ScheduleDedicatedServerClientMod
                 
 
                 // Relaunch via Steam now the file has been updated, quit out
-                System.Diagnostics.Process.Start("steam://run/3164500");
+                System.Diagnostics.Process.Start("steam://run/" + ServerManager.SteamAppId);
                 System.Diagnostics.Process.GetCurrentProcess().Kill();
             });
 
@@ -146,11 +146,11 @@ namespace ScheduleDedicatedServerClientMod
             FetchForUpdates();
         }
 
-        private void SceneManager_activeSceneChanged(UnityEngine.SceneManagement.Scene arg0, UnityEngine.SceneManagement.Scene arg1)
+        private void SceneManager_activeSceneChanged(UnityEngine.SceneManagement.Scene previousScene, UnityEngine.SceneManagement.Scene newScene)
         {
-            string sceneName = arg1.name;
+            string sceneName = newScene.name;
 
-            // Ensure we are in the server menu, and that its been loaded before fetching (for UI to appear)
+            // Check again on entering the Menu scene while it has no "DalviraButton" yet
             if (sceneName == "Menu" && !GameObject.Find("DalviraButton")) FetchForUpdates();
 
             if(sceneName != "Menu")
@@ -182,22 +182,21 @@ namespace ScheduleDedicatedServerClientMod
             }
             else
             {
-                DateTime dateTime = DateTime.Now;
+                DateTime startTime = DateTime.Now;
                 using (UnityWebRequest www = UnityWebRequest.Get(url))
                 {
                     www.certificateHandler = new DalviraServerMenu.HttpCertHandler();
                     www.SendWebRequest();
 
-                    bool cancelTimeOut = false;
-                    while(cancelTimeOut != true && www.result != UnityWebRequest.Result.Success)
+                    bool timedOut = false;
+                    while(timedOut != true && www.result != UnityWebRequest.Result.Success)
                     {
-                        if(dateTime.AddSeconds(10) <= DateTime.Now) cancelTimeOut = true;
+                        if(startTime.AddSeconds(10) <= DateTime.Now) timedOut = true;
                         await Task.Delay(1);
                     }
 
                     if (www.result == UnityWebRequest.Result.Success && String.IsNullOrEmpty(www.error))
                     {
-                        string latestVersion = www.downloadHandler.text;
                         return www.downloadHandler.text;
                     }
                 }
@@ -252,8 +251,7 @@ namespace ScheduleDedicatedServerClientMod
             // Continuously update progress while the request is ongoing
             while (!request.isDone)
             {
-                float progress = request.downloadProgress;
-                OnProgressUpdated?.Invoke(progress); // Call the progress update callback
+                OnProgressUpdated?.Invoke(request.downloadProgress); // Call the progress update callback
 
                 yield return null; // Wait until the next frame
             }

@@ -22,7 +22,7 @@ namespace ScheduleDedicatedServerClientMod
             // per input, and null entries stay null.
             if (stringParams == null) return new object[0];
 
-            // pass through as typed values (no blanket stringification)
+            // each entry becomes a typed value
             object[] converted = new object[stringParams.Length];
             for (int i = 0; i < stringParams.Length; i++)
             {
@@ -361,9 +361,9 @@ namespace ScheduleDedicatedServerClientMod
             // below.
             if (path.StartsWith("SDSObject_"))
             {
-                foreach (var list in PluginClientAPI.InstantiatedObjects)
+                foreach (var entry in PluginClientAPI.InstantiatedObjects)
                 {
-                    foreach (var obj in list.Value)
+                    foreach (var obj in entry.Value)
                     {
                         if (obj?.name == path)
                             return obj;
@@ -486,7 +486,7 @@ namespace ScheduleDedicatedServerClientMod
 
         public static GameObject FindGameObjectInScene(string name, bool includeInactive)
         {
-            // First try the simple approach which only finds active objects
+            // Without inactive objects, GameObject.Find is enough
             if (!includeInactive)
             {
                 return GameObject.Find(name);

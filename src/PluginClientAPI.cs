@@ -21,9 +21,9 @@ namespace ScheduleDedicatedServerClientMod
         /// </summary>
         public static void UnloadEverything()
         {
-            foreach (var list in InstantiatedObjects)
+            foreach (var entry in InstantiatedObjects)
             {
-                foreach (var obj in list.Value)
+                foreach (var obj in entry.Value)
                 {
                     if (obj != null)
                         Object.Destroy(obj);

@@ -33,8 +33,7 @@ namespace ScheduleDedicatedServerClientMod
                 if (response.IsSuccessStatusCode)
                 {
                     var jsonResponse = await response.Content.ReadAsStringAsync();
-                    ServerData server = JsonConvert.DeserializeObject<ServerData>(jsonResponse);
-                    return server;
+                    return JsonConvert.DeserializeObject<ServerData>(jsonResponse);
                 }
                 else
                 {

@@ -27,8 +27,8 @@ namespace ScheduleDedicatedServerClientMod
 {
     /// <summary>
     /// ForceTugboatConnect selects the dedicated-server path for connecting and for console
-    /// handling. IS_CONSOLE_ALLOWED is changed in the shown code only by the server's
-    /// "console_access" message.
+    /// handling. IS_CONSOLE_ALLOWED is set only by the server's "console_access"
+    /// message.
     /// </summary>
     public class ServerManager
     {
@@ -182,9 +182,9 @@ namespace ScheduleDedicatedServerClientMod
             SteamNetworkingIdentity steamNetworkingIdentity = default(SteamNetworkingIdentity);
             steamNetworkingIdentity.m_eType = ESteamNetworkingIdentityType.k_ESteamNetworkingIdentityType_SteamID;
             steamNetworkingIdentity.SetSteamID(SteamUser.GetSteamID());
-            uint num;
-            HAuthTicket authSessionTicket = SteamUser.GetAuthSessionTicket(pTicket, pTicket.Length, out num, ref steamNetworkingIdentity);
-            Array.Resize<byte>(ref pTicket, (int)num);
+            uint ticketSize;
+            SteamUser.GetAuthSessionTicket(pTicket, pTicket.Length, out ticketSize, ref steamNetworkingIdentity);
+            Array.Resize<byte>(ref pTicket, (int)ticketSize);
             System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
             foreach (byte b in pTicket)
             {
@@ -212,8 +212,8 @@ namespace ScheduleDedicatedServerClientMod
                     IS_CONSOLE_ALLOWED = access;
                     // Passing true includes inactive objects, so a closed settings window is
                     // updated too.
-                    var s = GameObject.FindObjectOfType<GameSettingsWindow>(true);
-                    if (s != null) s.Blocker.SetActive(!access);
+                    var settingsWindow = GameObject.FindObjectOfType<GameSettingsWindow>(true);
+                    if (settingsWindow != null) settingsWindow.Blocker.SetActive(!access);
                     break;
                 case "teleport":
                     // Coordinates arrive as integer thousandths: "1500,-2000,250" becomes (1.5,
@@ -407,8 +407,8 @@ namespace ScheduleDedicatedServerClientMod
         /// </summary>
         public static bool PrefixMethod(DailySummary __instance)
         {
-            var charMenu = Singleton<ScheduleOne.CharacterCreator.CharacterCreator>.instance;
-            if (charMenu != null && charMenu.IsOpen) return false;
+            var characterCreator = Singleton<ScheduleOne.CharacterCreator.CharacterCreator>.instance;
+            if (characterCreator != null && characterCreator.IsOpen) return false;
             return true;
         }
     }
@@ -526,7 +526,6 @@ namespace ScheduleDedicatedServerClientMod
             if(ServerManager.ForceTugboatConnect)
             {
                 Multipass transport = InstanceFinder.NetworkManager.TransportManager.Transport as Multipass;
-                NetworkManager nm = InstanceFinder.NetworkManager;
 
                 // Bind and client address both take requestedIp as IPv4.
                 transport.ClientTransport.SetServerBindAddress(ServerManager.requestedIp, IPAddressType.IPv4);

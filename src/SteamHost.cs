@@ -35,15 +35,15 @@ namespace ScheduleDedicatedServerClientMod
             try
             {
                 Lobby lobby = Singleton<Lobby>.Instance;
-                TimeManager time = NetworkSingleton<TimeManager>.Instance;
+                TimeManager timeManager = NetworkSingleton<TimeManager>.Instance;
                 var heartbeat = new Heartbeat
                 {
                     steamid = lobby.LobbyID.ToString(),
                     servername = SteamFriends.GetPersonaName() + "'s game",
                     players = Player.PlayerList.Count,
                     maxplayers = lobby.Players.Length,
-                    days = time != null ? time.ElapsedDays : 0,
-                    time = time != null ? time.CurrentTime : 0
+                    days = timeManager != null ? timeManager.ElapsedDays : 0,
+                    time = timeManager != null ? timeManager.CurrentTime : 0
                 };
                 var content = new StringContent(JsonConvert.SerializeObject(heartbeat), Encoding.UTF8, "application/json");
                 var response = await _httpClient.PostAsync(DalviraServerMenu.SERVER_URL + "/api/heartbeat", content);
