@@ -15,7 +15,7 @@ public class BlockVehicleInChat
     public static bool Prefix()
     {
         var playerCamera = PlayerSingleton<PlayerCamera>.Instance;
-        // if playerCamera is open and there are active ui elements OR last chat close is not > 0.1 seconds ago
+        // if the player camera exists and has active ui elements OR last chat close is not > 0.1 seconds ago
         if ((playerCamera && playerCamera.activeUIElements.Count > 0) || HChat.lastClose.AddSeconds(0.1f) > DateTime.Now)
         {
             return false;

@@ -45,18 +45,18 @@ public static class ClientModLoader
     /// </summary>
     public static byte[] GetAssemblyBytes(string embeddedResource)
     {
-        byte[] byte_file = null;
+        byte[] resourceBytes = null;
 
         var assembly = Assembly.GetExecutingAssembly();
         using (Stream resFilestream = assembly.GetManifestResourceStream(embeddedResource))
         {
             if (resFilestream == null) throw new Exception($"{embeddedResource} could not be found in embedded resources!");
 
-            byte_file = new byte[resFilestream.Length];
-            resFilestream.Read(byte_file, 0, (int)resFilestream.Length);
-            if (byte_file.Length > 1000)
+            resourceBytes = new byte[resFilestream.Length];
+            resFilestream.Read(resourceBytes, 0, (int)resFilestream.Length);
+            if (resourceBytes.Length > 1000)
             {
-                return byte_file;
+                return resourceBytes;
             }
         }
         return null;

@@ -108,9 +108,9 @@ public class DalviraServerMenu : MonoBehaviour
         };
     }
 
-    private void SceneManager_activeSceneChanged(Scene arg0, Scene arg1)
+    private void SceneManager_activeSceneChanged(Scene previousScene, Scene newScene)
     {
-        switch (arg1.name)
+        switch (newScene.name)
         {
             case "Menu":
                 // check if button exists
@@ -128,8 +128,6 @@ public class DalviraServerMenu : MonoBehaviour
         // Any stop from the transport side runs the same teardown as a manual exit, returning the
         // player to the Menu scene.
         if (newState == LocalConnectionState.Stopping) {
-            LoadManager lm = Singleton<LoadManager>.Instance;
-
             ForceDisconnect();
         }
         if (newState == LocalConnectionState.Stopped)
@@ -229,10 +227,10 @@ public class DalviraServerMenu : MonoBehaviour
 
             Debug.Log("Connection stopped");
 
-            bool menu = SceneManager.GetActiveScene().name == "Menu";
+            bool wasInMenu = SceneManager.GetActiveScene().name == "Menu";
 
             // When already in the Menu scene no scene load is needed, only the state resets below.
-            if (!menu) {
+            if (!wasInMenu) {
                 AsyncOperation operation = SceneManager.LoadSceneAsync("Menu");
                 while (!operation.isDone)
                 {
@@ -281,14 +279,14 @@ public class DalviraServerMenu : MonoBehaviour
         Transform continueBtn = bank.Find("Continue");
 
         // instantiate button
-        GameObject serverButton = Instantiate(bank.Find("Continue").gameObject, bank);
+        GameObject serverButton = Instantiate(continueBtn.gameObject, bank);
 
         // place button and move title up by 40
-        serverButton.GetComponent<RectTransform>().GetComponent<RectTransform>().anchoredPosition = new Vector2(0, -40);
+        serverButton.GetComponent<RectTransform>().anchoredPosition = new Vector2(0, -40);
         // The title is moved up by the same 40 units the new button takes, keeping the button list
         // from overlapping it.
-        Vector2 titlePos = title.GetComponent<RectTransform>().GetComponent<RectTransform>().anchoredPosition;
-        title.GetComponent<RectTransform>().GetComponent<RectTransform>().anchoredPosition = new Vector2(titlePos.x, titlePos.y + 40);
+        Vector2 titlePos = title.GetComponent<RectTransform>().anchoredPosition;
+        title.GetComponent<RectTransform>().anchoredPosition = new Vector2(titlePos.x, titlePos.y + 40);
 
 
         serverButton.transform.SetSiblingIndex(1);
@@ -730,8 +728,7 @@ public class DalviraServerMenu : MonoBehaviour
     }
 
     /// <summary>
-    /// These counts are never reset, so after the first successful refresh they stay above zero and
-    /// the empty text is only shown by the search step.
+    /// The rows added by the last refresh; each refresh sets its count back to 0 first.
     /// </summary>
     int historyCount = 0;
     int serversCount = 0;

@@ -38,20 +38,19 @@ public class EarlyHarmonyPatches
         {
             // While loading, the update is queued on onLoadComplete and runs once loading ends.
             // Otherwise it runs immediately.
-            bool value = LoadManager.Instance.IsLoading;
-            if (value)
+            if (LoadManager.Instance.IsLoading)
             {
-                LoadManager.Instance.onLoadComplete.AddListener(DO);
+                LoadManager.Instance.onLoadComplete.AddListener(_Execute);
             }
             else
             {
-                DO();
+                _Execute();
             }
-            void DO()
+            void _Execute()
             {
-                // DO removes itself first, so a queued update runs only once even if
+                // _Execute removes itself first, so a queued update runs only once even if
                 // onLoadComplete is invoked again.
-                LoadManager.Instance.onLoadComplete.RemoveListener(DO);
+                LoadManager.Instance.onLoadComplete.RemoveListener(_Execute);
                 if (__instance.Configuration == null)
                 {
                     // A placeholder replaces a null configuration so the checks below never
@@ -66,7 +65,7 @@ public class EarlyHarmonyPatches
                     Debug.LogWarning($"Invalid field index or Configuration.Fields is null: {fieldIndex}");
                     return;
                 }
-                if (!(__instance.Configuration.Fields[fieldIndex] is NPCField nPCField))
+                if (!(__instance.Configuration.Fields[fieldIndex] is NPCField npcField))
                 {
                     Debug.LogWarning($"Field at index {fieldIndex} is not an NPCField");
                     return;
@@ -78,7 +77,7 @@ public class EarlyHarmonyPatches
                 {
                     npcComponent = npcObject.GetComponent<NPC>();
                 }
-                nPCField.SetNPC(npcComponent, false);
+                npcField.SetNPC(npcComponent, false);
             }
             // Returning false always skips the original handler, including when the update was
             // only queued.
@@ -99,18 +98,17 @@ public class EarlyHarmonyPatches
 
         public static bool Prefix(ConfigurationReplicator __instance, int fieldIndex, float value)
         {
-            bool value2 = LoadManager.Instance.IsLoading;
-            if (value2)
+            if (LoadManager.Instance.IsLoading)
             {
-                LoadManager.Instance.onLoadComplete.AddListener(DO);
+                LoadManager.Instance.onLoadComplete.AddListener(_Execute);
             }
             else
             {
-                DO();
+                _Execute();
             }
-            void DO()
+            void _Execute()
             {
-                LoadManager.Instance.onLoadComplete.RemoveListener(DO);
+                LoadManager.Instance.onLoadComplete.RemoveListener(_Execute);
                 if (__instance.Configuration == null)
                 {
                     __instance.Configuration = new EntityConfiguration(new ConfigurationReplicator(), null, null);
@@ -147,18 +145,17 @@ public class EarlyHarmonyPatches
 
         public static bool Prefix(ConfigurationReplicator __instance, int fieldIndex, NetworkObject obj)
         {
-            bool value = LoadManager.Instance.IsLoading;
-            if (value)
+            if (LoadManager.Instance.IsLoading)
             {
-                LoadManager.Instance.onLoadComplete.AddListener(DO);
+                LoadManager.Instance.onLoadComplete.AddListener(_Execute);
             }
             else
             {
-                DO();
+                _Execute();
             }
-            void DO()
+            void _Execute()
             {
-                LoadManager.Instance.onLoadComplete.RemoveListener(DO);
+                LoadManager.Instance.onLoadComplete.RemoveListener(_Execute);
                 if (__instance.Configuration == null)
                 {
                     __instance.Configuration = new EntityConfiguration(new ConfigurationReplicator(), null, null);
@@ -204,18 +201,17 @@ public class EarlyHarmonyPatches
 
         public static bool Prefix(ConfigurationReplicator __instance, int fieldIndex, List<NetworkObject> objects)
         {
-            bool value = LoadManager.Instance.IsLoading;
-            if (value)
+            if (LoadManager.Instance.IsLoading)
             {
-                LoadManager.Instance.onLoadComplete.AddListener(DO);
+                LoadManager.Instance.onLoadComplete.AddListener(_Execute);
             }
             else
             {
-                DO();
+                _Execute();
             }
-            void DO()
+            void _Execute()
             {
-                LoadManager.Instance.onLoadComplete.RemoveListener(DO);
+                LoadManager.Instance.onLoadComplete.RemoveListener(_Execute);
 
                 if (__instance.Configuration == null)
                 {

@@ -39,7 +39,7 @@ public class ForceConsoleEnabledPatch
             return false;
         }
 
-        // Recorded for every close, since close calls always run the code below.
+        // Every close that gets past the check above is recorded.
         if (!open)
         {
             lastConsoleClose = DateTime.Now;

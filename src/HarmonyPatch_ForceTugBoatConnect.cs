@@ -21,7 +21,6 @@ static class HarmonyPatch_ForceTugBoatConnect
             // Requires the active transport to be Multipass with a Tugboat component. Otherwise
             // the lines below fail.
             var transport = InstanceFinder.NetworkManager.TransportManager.Transport as Multipass;
-            var instance = InstanceFinder.NetworkManager;
             transport.ClientTransport.SetServerBindAddress(ServerManager.requestedIp, FishNet.Transporting.IPAddressType.IPv4);
             transport.ClientTransport.SetClientAddress(ServerManager.requestedIp);
             transport.ClientTransport.SetPort((ushort)ServerManager.UDPPort);

@@ -71,7 +71,7 @@ namespace ScheduleDedicatedServerClientMod.Repeat2 {
             });
 
             DalviraServerMenu.FindGOByName(DownloadedPopup, "Restart").GetComponent<Button>().onClick.AddListener(async () => {
-                System.Diagnostics.Process.Start("steam://run/3164500");
+                System.Diagnostics.Process.Start("steam://run/" + ScheduleDedicatedServerClientMod.ServerManager.SteamAppId);
                 System.Diagnostics.Process.GetCurrentProcess().Kill();
             });
             DalviraServerMenu.FindGOByName(DownloadedPopup, "Close").GetComponent<Button>().onClick.AddListener(async () => {
@@ -111,14 +111,13 @@ namespace ScheduleDedicatedServerClientMod.Repeat2 {
                 using (UnityWebRequest www = UnityWebRequest.Get(url)) {
                     www.certificateHandler = new HttpCertHandler();
                     www.SendWebRequest();
-                    bool cancelTimeOut = false;
-                    while (!cancelTimeOut && www.result != UnityWebRequest.Result.Success) {
-                        if (start.AddSeconds(10) <= DateTime.Now) cancelTimeOut = true;
+                    bool timedOut = false;
+                    while (!timedOut && www.result != UnityWebRequest.Result.Success) {
+                        if (start.AddSeconds(10) <= DateTime.Now) timedOut = true;
                         await Task.Delay(1);
                     }
 
                     if (www.result == UnityWebRequest.Result.Success && string.IsNullOrEmpty(www.error)) {
-                        string latestVersion = www.downloadHandler.text;
                         return www.downloadHandler.text;
                     }
                 }
@@ -151,8 +150,7 @@ namespace ScheduleDedicatedServerClientMod.Repeat2 {
             request.SendWebRequest();
 
             while (!request.isDone) {
-                float progress = request.downloadProgress;
-                OnProgressUpdated?.Invoke(progress);
+                OnProgressUpdated?.Invoke(request.downloadProgress);
                 yield return null;
             }
 
@@ -173,8 +171,6 @@ namespace ScheduleDedicatedServerClientMod.Repeat2 {
                 using (var zipStream = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(fileStream)) {
                     ICSharpCode.SharpZipLib.Zip.ZipEntry entry;
                     while ((entry = zipStream.GetNextEntry()) != null) {
-                        StreamReader reader = new StreamReader(zipStream);
-                        string fileName = entry.Name;
                         if (entry.Name.Equals(targetFileName)) {
                             byte[] buffer = new byte[4096];
                             // Create file stream to write DLL with same name in destination folder

@@ -41,8 +41,8 @@ namespace ScheduleDedicatedServerClientMod.Repeat3
         private void Start()
         {
             CURRENT_VERSION = Encoding.UTF8.GetString(DalviraServerMenu.GetEmbeddedFile("Version"));
-            var changelogText = DalviraServerMenu.FindGOByName(DalviraServerMenu.Instance.SettingsPage, "Changelog").transform.Find("Title").GetComponent<Text>();
-            changelogText.text = "Changelog v" + CURRENT_VERSION;
+            var changelogTitle = DalviraServerMenu.FindGOByName(DalviraServerMenu.Instance.SettingsPage, "Changelog").transform.Find("Title").GetComponent<Text>();
+            changelogTitle.text = "Changelog v" + CURRENT_VERSION;
             downloadPath = Path.Combine(Application.temporaryCachePath, "ScheduleModUpdate.zip");
             extractPath = System.IO.Path.GetDirectoryName(System.IO.Path.Combine(Application.dataPath, "../"));
             SceneManager.activeSceneChanged += SceneManager_activeSceneChanged;
@@ -88,7 +88,7 @@ namespace ScheduleDedicatedServerClientMod.Repeat3
 
             DalviraServerMenu.FindGOByName(DownloadedPopup, "Restart").GetComponent<Button>().onClick.AddListener(async () =>
             {
-                System.Diagnostics.Process.Start("steam://run/3164500");
+                System.Diagnostics.Process.Start("steam://run/" + ScheduleDedicatedServerClientMod.ServerManager.SteamAppId);
                 System.Diagnostics.Process.GetCurrentProcess().Kill();
             });
 
@@ -114,9 +114,9 @@ namespace ScheduleDedicatedServerClientMod.Repeat3
         {
         }
 
-        private void SceneManager_activeSceneChanged(Scene arg0, Scene arg1)
+        private void SceneManager_activeSceneChanged(Scene previousScene, Scene newScene)
         {
-            string sceneName = arg1.name;
+            string sceneName = newScene.name;
             if (sceneName == "Menu" && !GameObject.Find("DalviraButton"))  // User returned to main menu.
                 FetchForUpdates();
             if (sceneName != "Menu" && updateMenu.activeSelf) // Escaped when update available message is open.
@@ -137,21 +137,20 @@ namespace ScheduleDedicatedServerClientMod.Repeat3
         {
             if (url != "Unknown" && !string.IsNullOrWhiteSpace(url))
             {
-                var currentTime = DateTime.Now;
+                var startTime = DateTime.Now;
                 using (UnityWebRequest www = UnityWebRequest.Get(url))
                 {
                     www.certificateHandler = new DalviraServerMenu.HttpCertHandler();
                     www.SendWebRequest();
 
-                    bool cancelTimeOut = false;
-                    while (!cancelTimeOut && www.result != UnityWebRequest.Result.Success)
+                    bool timedOut = false;
+                    while (!timedOut && www.result != UnityWebRequest.Result.Success)
                     {
-                        if (currentTime.AddSeconds(10) <= DateTime.Now) cancelTimeOut = true;
+                        if (startTime.AddSeconds(10) <= DateTime.Now) timedOut = true;
                         await Task.Delay(1);
                     }
                     if (www.result == UnityWebRequest.Result.Success && string.IsNullOrEmpty(www.error))
                     {
-                        string latestVersion = www.downloadHandler.text;
                         return www.downloadHandler.text;
                     }
                 }
@@ -172,9 +171,9 @@ namespace ScheduleDedicatedServerClientMod.Repeat3
 
             try
             {
-                SemanticVersion submittedVersion = SemanticVersion.Parse(baseVersion);
+                SemanticVersion currentVersion = SemanticVersion.Parse(baseVersion);
                 SemanticVersion latestVersion = SemanticVersion.Parse(targetVersion);
-                return latestVersion > submittedVersion;
+                return latestVersion > currentVersion;
             }
             catch (Exception)
             {
@@ -196,8 +195,7 @@ namespace ScheduleDedicatedServerClientMod.Repeat3
 
             while (!request.isDone)
             {
-                float progress = request.downloadProgress;
-                OnProgressUpdated?.Invoke(progress);
+                OnProgressUpdated?.Invoke(request.downloadProgress);
                 yield return null;
             }
 
@@ -229,8 +227,6 @@ namespace ScheduleDedicatedServerClientMod.Repeat3
                     ZipEntry entry;
                     while ((entry = archive.GetNextEntry()) != null)
                     {
-                        string name = entry.Name;
-                        StreamReader reader = new StreamReader(archive);
                         if (entry.Name == targetFileName)
                         {
                             byte[] buffer = new byte[4096];

@@ -260,18 +260,18 @@ namespace ScheduleDedicatedServerClientMod.Repeat2
         {
 			PluginClientAPI.CustomLog($"Getting by id {id}");
 
-            var target = InstanceFinder.NetworkManager;
+            var networkManager = InstanceFinder.NetworkManager;
 
             // Uses the server's spawned table when this instance is the server, and the client's
             // table otherwise.
-            var objects = target.IsServer
-                ? target.ServerManager.Objects.Spawned
-                : target.ClientManager.Objects.Spawned;
+            var objects = networkManager.IsServer
+                ? networkManager.ServerManager.Objects.Spawned
+                : networkManager.ClientManager.Objects.Spawned;
 
-            // An unknown id leaves component null, which is what gets returned.
-            objects.TryGetValue(id, out var component);
+            // An unknown id leaves networkObject null, which is what gets returned.
+            objects.TryGetValue(id, out var networkObject);
 
-            return component;
+            return networkObject;
         }
 
         public static object ConvertParameter(Newtonsoft.Json.Linq.JToken paramValue, string typeName)

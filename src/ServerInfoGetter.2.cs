@@ -35,8 +35,7 @@ namespace ScheduleDedicatedServerClientMod.Repeat2
                 if (response.IsSuccessStatusCode)
                 {
                     string jsonResponse = await response.Content.ReadAsStringAsync();
-                    ServerData server = JsonConvert.DeserializeObject<ServerData>(jsonResponse);
-                    return server;
+                    return JsonConvert.DeserializeObject<ServerData>(jsonResponse);
                 }
                 else
                 {

@@ -98,7 +98,7 @@ namespace ScheduleDedicatedServerClientMod.Repeat2
             identity.SetSteamID(SteamUser.GetSteamID());
             
             // Call the method to retrieve the ticket and store the actual byte count in ticketSize
-            var hAuthTicket = SteamUser.GetAuthSessionTicket(buffer, buffer.Length, out uint ticketSize, ref identity);
+            SteamUser.GetAuthSessionTicket(buffer, buffer.Length, out uint ticketSize, ref identity);
             
             // Resize the ticket data array to match the actual ticketSize
             Array.Resize(ref buffer, (int) ticketSize);
