@@ -56,14 +56,14 @@ namespace Game
             boot.AddComponent<ScheduleOne.Console>();
             boot.AddComponent<MusicManager>();
 
-            var nm = new GameObject("NetworkManager");
-            UnityEngine.Object.DontDestroyOnLoad(nm);
-            NetworkManager networkManager = nm.AddComponent<NetworkManager>();
-            nm.AddComponent<ClientManager>();
-            nm.AddComponent<ServerManager>();
-            var multipass = nm.AddComponent<Multipass>();
-            nm.AddComponent<TransportManager>().Transport = multipass;
-            var steam = nm.AddComponent<FishySteamworks.FishySteamworks>();
+            var networkManagerObject = new GameObject("NetworkManager");
+            UnityEngine.Object.DontDestroyOnLoad(networkManagerObject);
+            NetworkManager networkManager = networkManagerObject.AddComponent<NetworkManager>();
+            networkManagerObject.AddComponent<ClientManager>();
+            networkManagerObject.AddComponent<ServerManager>();
+            var multipass = networkManagerObject.AddComponent<Multipass>();
+            networkManagerObject.AddComponent<TransportManager>().Transport = multipass;
+            var steam = networkManagerObject.AddComponent<FishySteamworks.FishySteamworks>();
             var transports = (System.Collections.Generic.List<FishNet.Transporting.Transport>)typeof(Multipass)
                 .GetField("_transports", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(multipass);
             transports.Add(steam);

@@ -1,5 +1,5 @@
 // Stand-in of the FishNet networking library: managers, connections, network objects and behaviours,
-// custom RPCs by id, the pooled reader and writer, and the transports (Multipass, Tugboat, FishySteamworks).
+// custom RPCs by id, the pooled reader and writer (the transports are in Transports.cs and Tugboat.cs).
 using System;
 using System.Collections.Generic;
 using System.IO;

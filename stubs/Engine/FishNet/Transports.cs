@@ -1,5 +1,5 @@
-// Stand-in of FishNet's transports: the Transport base, Multipass (server on every transport, client on
-// one), Tugboat and FishySteamworks.
+// Stand-in of FishNet's transport base and of Multipass (server on every transport, client on one);
+// Tugboat and FishySteamworks are in Tugboat.cs.
 using System;
 using System.Collections.Generic;
 using System.Linq;

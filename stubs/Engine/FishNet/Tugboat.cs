@@ -40,9 +40,9 @@ namespace FishNet.Transporting.Tugboat
                 return true;
             }
             if (client == null) return false;
-            TcpClient c2 = client;
+            TcpClient closing = client;
             client = null;
-            c2.Close();
+            closing.Close();
             return true;
         }
 

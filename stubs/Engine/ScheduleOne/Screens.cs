@@ -1,4 +1,4 @@
-// Stand-in of the game's screens, console, player and vehicles (the ScheduleOne namespaces) that the
+// Stand-in of the game's screens, console, chemist NPC and vehicles (the ScheduleOne namespaces) that the
 // mod uses and patches, each doing the game's part in its plainest form.
 using System;
 using System.Collections.Generic;

@@ -41,7 +41,7 @@ namespace Steamworks
     {
         /// <summary>The local user: the id given by the SDS_STEAM_ID environment variable, else one made from the machine and process.</summary>
         public static CSteamID LocalId = new CSteamID(ulong.TryParse(Environment.GetEnvironmentVariable("SDS_STEAM_ID"), out ulong id)
-            ? id : 76561190000000000UL + (ulong)(uint)(Environment.MachineName + System.Diagnostics.Process.GetCurrentProcess().Id).GetHashCode() % 1000000UL);
+            ? id : 76561190000000000UL + (uint)(Environment.MachineName + System.Diagnostics.Process.GetCurrentProcess().Id).GetHashCode() % 1000000UL);
         static uint nextTicket = 1;
 
         public static CSteamID GetSteamID() => LocalId;

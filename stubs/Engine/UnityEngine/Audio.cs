@@ -40,11 +40,11 @@ namespace UnityEngine
     public class AudioSource : Behaviour
     {
         AudioClip _clip;
-        long earlierClips;
+        long earlierClipsHeard;
         public AudioClip clip
         {
             get => _clip;
-            set { if (_clip != null) earlierClips += _clip.nonSilentWritten; _clip = value; }
+            set { if (_clip != null) earlierClipsHeard += _clip.nonSilentWritten; _clip = value; }
         }
         public bool loop { get; set; }
         public float volume { get; set; } = 1f;
@@ -56,7 +56,7 @@ namespace UnityEngine
         public void Play() { }
         public void Stop() { }
         /// <summary>Non-silent samples written into this source's clips so far.</summary>
-        public long SamplesHeard => earlierClips + (_clip != null ? _clip.nonSilentWritten : 0);
+        public long SamplesHeard => earlierClipsHeard + (_clip != null ? _clip.nonSilentWritten : 0);
     }
 
     public static class Microphone
@@ -68,7 +68,7 @@ namespace UnityEngine
         static Recording recording;
         static float[] wav;
         static int wavRate;
-        static string wavLoaded;
+        static string loadedWavPath;
 
         static string DeviceName => "Stand-in microphone (" + Path.GetFileName(WavPath) + ")";
 
@@ -118,9 +118,9 @@ namespace UnityEngine
         /// <summary>Reads a PCM 16-bit WAV file (first channel).</summary>
         static void LoadWav()
         {
-            if (wavLoaded == WavPath) return;
+            if (loadedWavPath == WavPath) return;
             byte[] bytes = File.ReadAllBytes(WavPath);
-            wavLoaded = WavPath;
+            loadedWavPath = WavPath;
             int channels = BitConverter.ToInt16(bytes, 22);
             wavRate = BitConverter.ToInt32(bytes, 24);
             int pos = 12;

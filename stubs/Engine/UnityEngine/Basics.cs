@@ -75,8 +75,8 @@ namespace UnityEngine
                 double pitch = Math.Abs(sinp) >= 1 ? Math.PI / 2 * Math.Sign(sinp) : Math.Asin(sinp);
                 double yaw = Math.Atan2(2 * (w * y + x * z), 1 - 2 * (x * x + y * y));
                 double roll = Math.Atan2(2 * (w * z + x * y), 1 - 2 * (x * x + z * z));
-                float D(double r) { float d = (float)(r * 180 / Math.PI); return d < 0 ? d + 360 : d; }
-                return new Vector3(D(pitch), D(yaw), D(roll));
+                float Degrees360(double r) { float d = (float)(r * 180 / Math.PI); return d < 0 ? d + 360 : d; }
+                return new Vector3(Degrees360(pitch), Degrees360(yaw), Degrees360(roll));
             }
         }
     }

@@ -59,8 +59,7 @@ namespace UnityEngine
         {
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;
             if (go == null) return;
-            GameObject root = go.transform.root.gameObject;
-            root.MoveToScene(SceneManager.DontDestroyScene);
+            go.transform.root.gameObject.MoveToScene(SceneManager.DontDestroyScene);
         }
 
         public static T[] FindObjectsOfType<T>() where T : Object =>
