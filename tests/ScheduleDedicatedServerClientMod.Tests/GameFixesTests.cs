@@ -25,7 +25,7 @@ using Xunit;
 
 namespace ScheduleDedicatedServerClientMod.Tests
 {
-    /// <summary>J15: the mod's fixes to the game, through the patches its start applied.</summary>
+    /// <summary>The mod's fixes to the game, through the patches its start applied.</summary>
     public class GameFixesTests : GameTest
     {
         /// <summary>Puts the game in or out of the server role, as a started server sets it.</summary>
@@ -165,11 +165,11 @@ namespace ScheduleDedicatedServerClientMod.Tests
         {
             using var main = OnMainThread();
             var summary = new GameObject("DailySummary").AddComponent<DailySummary>();
-            Assert.True(Deliver(summary, false, 105, "{\"command\":\"disconnect_reason\",\"data\":\"Kicked\"}"));
+            Assert.True(Deliver(summary, false, ClientMessageHandler.HMessageID, "{\"command\":\"disconnect_reason\",\"data\":\"Kicked\"}"));
             Assert.Equal("Kicked", DalviraServerMenu.Instance.disconnect_reason);
             DalviraServerMenu.Instance.disconnect_reason = null;
             Assert.True(Deliver(summary, false, 101, true));
-            Assert.True(Deliver(summary, true, 105, "{}"));
+            Assert.True(Deliver(summary, true, ClientMessageHandler.HMessageID, "{}"));
 
             var creator = new GameObject("CharacterCreator").AddComponent<CharacterCreator>();
             creator.IsOpen = true;

@@ -36,7 +36,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
         }
 
         [Fact]
-        public void J14_RegisteredOnlineTheLobbyIsPublicAndTheListGetsHeartbeats()
+        public void RegisteredOnlineTheLobbyIsPublicAndTheListGetsHeartbeats()
         {
             using var main = OnMainThread();
             string serverUrl = DalviraServerMenu.SERVER_URL;
@@ -74,7 +74,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
         }
 
         [Fact]
-        public void J10_HostAnnouncesPlayersJoiningAndLeaving()
+        public void HostAnnouncesPlayersJoiningAndLeaving()
         {
             using var main = OnMainThread();
             Host();

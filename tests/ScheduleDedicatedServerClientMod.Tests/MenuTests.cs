@@ -11,7 +11,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
     public class StartTests : GameTest
     {
         [Fact]
-        public void J1_StartPatchesOnceAndBuildsTheMenu()
+        public void StartPatchesOnceAndBuildsTheMenu()
         {
             using var main = OnMainThread();
             string log = File.ReadAllText(Entrypoint.HLogger.path);
@@ -28,7 +28,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
         }
 
         [Fact]
-        public void J1_HModdingStartTurnsTheUpdaterOff()
+        public void HModdingStartTurnsTheUpdaterOff()
         {
             using var main = OnMainThread();
             var loadedBy = typeof(Entrypoint).GetProperty(nameof(Entrypoint.LoadedByHModding));
@@ -50,7 +50,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
         static Toggle RegisterToggle(string page) => GameObject.Find("MainMenu").transform.Find(page + "/ServerlistToggle(Clone)").GetComponent<Toggle>();
 
         [Fact]
-        public void J2_ButtonAndRegisterOnlineToggles()
+        public void ButtonAndRegisterOnlineToggles()
         {
             using var main = OnMainThread();
             GameObject button = GameObject.Find("DalviraButton");
@@ -76,7 +76,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
     public class ServerMenuTests : GameTest
     {
         [Fact]
-        public void J3_OpenCloseTabsLinksAndSettings()
+        public void OpenCloseTabsLinksAndSettings()
         {
             using var main = OnMainThread();
             GameObject.Find("DalviraButton").GetComponent<Button>().Click();
@@ -174,7 +174,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
         static Button KeyButton(string setting) => Named(setting).GetComponentInChildren<Button>();
 
         [Fact]
-        public void J12_RebindKeepCancelAndUse()
+        public void RebindKeepCancelAndUse()
         {
             using var main = OnMainThread();
             KeyButton("ServerMenuKeybind").Click();
@@ -214,7 +214,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
     public class PluginLookupTests : GameTest
     {
         [Fact]
-        public void J16_FindObjectsByPathAndUnload()
+        public void FindObjectsByPathAndUnload()
         {
             using var main = OnMainThread();
             Assert.Equal("DalviraButton", PluginAPIExtensions.FindGameObject("MainMenu/Home/Bank/Panel/1").name);

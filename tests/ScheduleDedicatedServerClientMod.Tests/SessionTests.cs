@@ -99,7 +99,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
         }
 
         [Fact]
-        public void J6_J7_DirectConnectLoadsTheGameAndAKickEndsIt()
+        public void DirectConnectLoadsTheGameAndAKickEndsIt()
         {
             using var main = OnMainThread();
             string address = "localhost:" + server.Port;
@@ -119,7 +119,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
         }
 
         [Fact]
-        public void J7_JoiningFromInsideAGameSavesTheServerThenJoinsAgain()
+        public void JoiningFromInsideAGameSavesTheServerThenJoinsAgain()
         {
             using var main = OnMainThread();
             Join("localhost:" + server.Port);
@@ -131,7 +131,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
         }
 
         [Fact]
-        public void J8_ServerCommandsTeleportAndGrantTheConsole()
+        public void ServerCommandsTeleportAndGrantTheConsole()
         {
             using var main = OnMainThread();
             Join("localhost:" + server.Port);
@@ -146,7 +146,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
         }
 
         [Fact]
-        public void J9_ConsoleOpensOnlyWhenGrantedAndReportsCommands()
+        public void ConsoleOpensOnlyWhenGrantedAndReportsCommands()
         {
             using var main = OnMainThread();
             Join("localhost:" + server.Port);
@@ -171,7 +171,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
         }
 
         [Fact]
-        public void J10_ChatGoesThroughTheServerAndClosesWithoutPausing()
+        public void ChatGoesThroughTheServerAndClosesWithoutPausing()
         {
             using var main = OnMainThread();
             Join("localhost:" + server.Port);

@@ -52,7 +52,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
 {
     /// <summary>
     /// The game stand-in booted once for the whole run, as the loader starts the mod: later tests
-    /// get a fresh Menu scene with their own prefs, and the server menu hidden.
+    /// get a fresh Menu scene, the shared prefs, and the server menu hidden.
     /// </summary>
     public abstract class GameTest : TestEnv
     {

@@ -55,7 +55,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
         }
 
         [Fact]
-        public void J11_HeldKeySendsVoiceThroughTheHostToTheClientsSource()
+        public void HeldKeySendsVoiceThroughTheHostToTheClientsSource()
         {
             using var main = OnMainThread();
             UseMic(Wav("tone.wav", 8000, i => .25f * MathF.Sin(i * .35f)));

@@ -80,7 +80,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
         }
 
         [Fact]
-        public void J4_ServersTabListsSearchesFiltersJoinsAndRefreshes()
+        public void ServersTabListsSearchesFiltersJoinsAndRefreshes()
         {
             using var main = OnMainThread();
             DalviraServerMenu.SERVER_URL = Serve("""
@@ -123,7 +123,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
         }
 
         [Fact]
-        public void J5_RecentTabShowsJoinedServersNewestFirst()
+        public void RecentTabShowsJoinedServersNewestFirst()
         {
             using var main = OnMainThread();
             const string alpha = """{"servername":"Alpha | Whitelist","ip":"127.0.0.1","port":"3","players":3,"maxplayers":10,"days":4,"time":1330}""";
@@ -194,7 +194,7 @@ namespace ScheduleDedicatedServerClientMod.Tests
         }
 
         [Fact]
-        public void J13_NewerVersionDownloadsAndWritesTheDllAndLoaderPlugin()
+        public void NewerVersionDownloadsAndWritesTheDllAndLoaderPlugin()
         {
             using var main = OnMainThread();
             ModUpdater updater = UpdateIntoTestFolder();
