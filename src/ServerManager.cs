@@ -8,7 +8,6 @@ using ScheduleOne.UI.Settings;
 using System.Linq;
 using FishNet.Transporting.Tugboat;
 using FishNet;
-using FishNet.Managing;
 using FishNet.Managing.Client;
 using ScheduleOne.Management;
 using ScheduleOne.EntityFramework;
